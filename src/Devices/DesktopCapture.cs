@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using GarriTor.Helpers;
+
+namespace GarriTor.Devices
+{
+    public class DesktopCapture : CaptureDevice, IDisposable
+    {
+        public DesktopCapture()
+            : base()
+        {
+            m_isDisposed = false;
+            DelegateInvocation.Invoke();
+            unsafe
+            {
+                // Allocates a 16-byte native capture object; pimpl stays null if the allocation
+                // fails.
+                InternalDesktopCapture* pImpl = (InternalDesktopCapture*)global::Module1.@new(16ul);
+
+                pimpl = pImpl != null ? pImpl->CDesktopCapture_init() : null;
+                // Capture is not yet initialized at construction.
+                this.isObjectInitialized = false;
+            }
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        unsafe InternalDesktopCapture* pimpl;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        bool isObjectInitialized;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        bool m_isDisposed;
+
+
+        void Finalizer()
+        {
+            if (!m_isDisposed)
+            {
+                Destructor();
+                m_isDisposed = true;
+            }
+        }
+
+
+        unsafe void Destructor()
+        {
+            InternalDesktopCapture* pi = this.pimpl;
+            if (pi != null)
+            {
+                // The native capture is ended before its memory is freed.
+                pi->CDesktopCapture_end();
+                // The size must match the 16 bytes allocated in the constructor.
+                global::Module1.delete((void*)pi, 16ul);
+            }
+        }
+
+        public delegate void DesktopCaptureAccessLostDelegate(object sender);
+        public event DesktopCaptureAccessLostDelegate OnAccessLost;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        DateTime previousFrameArrivalTime;
+
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        TimeSpan previousFrameEndTime;
+
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        int numberOfCapturedFrames;
+
+
+        [System.Runtime.CompilerServices.SpecialName ]
+        protected void raise_OnAccessLost(object value0)
+        {
+            // The delegate is copied to a local so a handler removed on another thread cannot make
+            // the null check stale.
+            DesktopCapture.DesktopCaptureAccessLostDelegate d = OnAccessLost;
+            if (d != null) d(value0);
+        }
+        
+        public List<ScreenCaptureDeviceInformation> GetDeviceList()
+        {
+            return ScreenInformation.GetScreenDevices();
+        }
+
+        /// <summary>
+        /// Selects a screen capture device
+        /// </summary>
+        /// <param name="device">A screen capture device information object</param>
+        /// <returns>Returns the capture formats supported by the specified device</returns>
+        public List<ScreenCaptureDeviceFormat> SelectDevice(ScreenCaptureDeviceInformation device)
+        {
+            // The device is remembered for later capture, and its supported formats are returned
+            // to the caller.
+            this.selectedDevice = device;
+            
+            return ScreenInformation.GetScreenFormats(device);
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public bool SelectCaptureDeviceFormat(ScreenCaptureDeviceFormat format)
+        {
+            // The format is stored without validation and the call always returns true.
+            this.selectedFormat = format;
+            return true;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                Finalizer();
+            }
+            else
+            {
+                Destructor();
+            }
+        }
+
+        /// <summary>
+        /// The sealed override makes this class's disposal the only Dispose path exposed to
+        /// callers.
+        /// </summary>
+        public sealed override void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+
+    };
+}

@@ -1,0 +1,22 @@
+namespace GarriTor.Devices
+{
+    using System;
+    
+    /// <summary>
+    /// Class defined in GarriTor.
+    /// </summary>
+    public class VideoCaptureEventArgs : EventArgs
+    {
+        /// <summary>
+        /// The video sample.
+        /// </summary>
+        public PictureMediaBuffer Sample;
+
+        /// <summary>
+        /// Prevents a default instance of the <see cref="VideoCaptureEventArgs"/> class from being created. 
+        /// </summary>
+        internal VideoCaptureEventArgs()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace GarriTor
+{
+    /// <summary>
+    /// Empty class with no members.
+    /// </summary>
+    class ManagedNativeHelpers
+    {
+    }
+}
