@@ -80,6 +80,14 @@ namespace GarriTor.Decoder
             this.decoder = null;
         }
 
+        /// <summary>
+        /// Decodes one frame with the native decoder into a picture of the configured size.
+        /// </summary>
+        public override unsafe CodecOperationStatus Transform(MediaBuffer<byte> inputBuffer)
+        {
+            return Transform((global::Decoder.IBaseVideoDecoder*)this.decoder, this.decoder->Codec, inputBuffer);
+        }
+
         public override VideoDecoderConfiguration Init(VideoDecoderConfiguration configuration)
         {
             // Status is always reported as successful once base.Init returns. A failure there can

@@ -37,6 +37,7 @@ namespace GarriTor.Encoder
 				// reads it from there.
 				this.impl = (InternalH265Encoder*)H265Encoder.NewUnmanaged<InternalH265Encoder>();
 				*(long*)impl = (long)H265Encoder.NewUnmanaged<H265EncoderNative>();
+				this.Codec = Codec.CODEC_H265;
 				complete = true;
 			}
 			finally

@@ -1,0 +1,68 @@
+namespace GarriTor.Decoder
+{
+    public partial class AC3Decoder
+    {
+        /// <summary>
+        /// Releases the native decoder; a second call finds it gone.
+        /// </summary>
+        private unsafe void eyo()
+        {
+            if (decoder != null)
+            {
+                Module1.delete(decoder, 616uL);
+                decoder = null;
+            }
+        }
+    }
+
+    public partial class WMADecoder
+    {
+        private unsafe void faq()
+        {
+            if (decoder != null)
+            {
+                Module1.delete(decoder, 120uL);
+                decoder = null;
+            }
+        }
+    }
+
+    public partial class DTSDecoder
+    {
+        private unsafe void Dispose__Private()
+        {
+            Module1.delete(decoder);
+            decoder = null;
+        }
+    }
+
+    public partial class MP3Decoder
+    {
+        private unsafe void Dispose__Private()
+        {
+            Module1.delete(decoder);
+            decoder = null;
+        }
+    }
+}
+
+namespace GarriTor.Encoder
+{
+    public partial class MP3Encoder
+    {
+        private unsafe void Dispose__Private()
+        {
+            Module1.delete(encoder);
+            encoder = null;
+        }
+    }
+
+    public partial class WMAProEncoder
+    {
+        private unsafe void Dispose__Private()
+        {
+            Module1.delete(encoder);
+            encoder = null;
+        }
+    }
+}
