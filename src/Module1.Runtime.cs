@@ -160,11 +160,12 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Runs the process exit list, newest entry first, and frees it.
+    /// Runs the process exit list, newest entry first, frees it and drops its lock reference.
     /// </summary>
     internal static unsafe void _exit_callback()
     {
         RunExitList(ref cmt, ref cmx);
+        DeallocGlobalLock();
     }
 
     internal static unsafe void _app_exit_callback()
