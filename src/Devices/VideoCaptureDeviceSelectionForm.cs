@@ -39,6 +39,7 @@ namespace GarriTor.Devices
             {
                 InitializeComponent();
                 this.captureDevice = new VideoCaptureDevice();
+                this.captureDevice.BasicMode = this.basicModeCheckBox.Checked;
                 this.captureDevices = this.captureDevice.Devices;
 
                 foreach (VideoCaptureDeviceInformation info in this.captureDevices)
