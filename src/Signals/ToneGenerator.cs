@@ -106,11 +106,11 @@ namespace GarriTor.Signals
         {
             set
             {
-                this.pimpl->pimpl->SampleFrequency = (UInt32)value;
+                this.pimpl->pimpl->SampleFrequency((UInt32)value);
             }
             get
             {
-                return (int)this.pimpl->pimpl->SampleFrequency;
+                return (int)this.pimpl->pimpl->SampleFrequency();
             }
         }
 
@@ -122,7 +122,7 @@ namespace GarriTor.Signals
         {
             get
             {
-                return (int)this.pimpl->pimpl->BitsPerSample;
+                return (int)this.pimpl->pimpl->BitsPerSample();
             }
         }
 
