@@ -15,13 +15,19 @@ namespace GarriTor.Wave
         public AutomaticGainControl()
             : base()
         {
-            // Nothing here sets isInitialized to true or allocates pALCMem, so property setters
-            // only cache their values and the finalizer frees nothing.
             isInitialized = false;
             _thresholdLevel = 6.0F;
             _targetLevel = 6.0F;
             _gainLevel = 15.0F;
             DelegateInvocation.Invoke();
+            // Sets up the native level-control state with the levels above.
+            unsafe
+            {
+                pALCMem = Module1.ippsALCInit_G169_16s();
+                Module1.ippsALCSetLevel_G169_16s(_targetLevel, _thresholdLevel, pALCMem);
+                Module1.ippsALCSetGain_G169_16s(_gainLevel, pALCMem);
+            }
+            isInitialized = true;
         }
 
 
