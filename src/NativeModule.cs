@@ -38,5 +38,23 @@ namespace GarriTor
         {
             return (global::Encoder.H263Encoder*)Module1.@new((ulong)sizeof(global::Encoder.H263Encoder));
         }
+
+        public static global::ImageProcessing.FaceDetectionNative* CreateFaceDetectionNative()
+        {
+            return (global::ImageProcessing.FaceDetectionNative*)Module1.@new((ulong)sizeof(global::ImageProcessing.FaceDetectionNative));
+        }
+
+        public static Imaging.InternalFaceDetection* CreateInternalFaceDetection(global::ImageProcessing.FaceDetectionNative* detector)
+        {
+            Imaging.InternalFaceDetection* pimpl = (Imaging.InternalFaceDetection*)Module1.@new((ulong)sizeof(Imaging.InternalFaceDetection));
+            pimpl->Detector = detector;
+            return pimpl;
+        }
+
+        public static void DeleteInternalFaceDetection(Imaging.InternalFaceDetection* pimpl)
+        {
+            Module1.delete(pimpl->Detector);
+            Module1.delete(pimpl);
+        }
     }
 }

@@ -15,3 +15,20 @@ namespace Intel.IPP
         Automatic,
     }
 }
+
+namespace GarriTor.Natives.Intel
+{
+    /// <summary>
+    /// IPP's entry points as the wrappers call them (global::Intel.IPP holds its types).
+    /// </summary>
+    internal static partial class IPP
+    {
+        /// <summary>
+        /// IPP's start-up picks the code paths for this processor; the replacement has none to
+        /// pick, so there is nothing to do.
+        /// </summary>
+        public static void IppStaticInit()
+        {
+        }
+    }
+}
