@@ -112,6 +112,24 @@ namespace GarriTor.Container
             return false;
         }
 
+        public virtual void AddTrack(TrackInfo track)
+        {
+            tempTrackList.Add(track);
+        }
+
+        [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
+        public virtual unsafe bool Init(string filename)
+        {
+            // The file is created and the tracks added so far are mapped; later ones are not
+            // written.
+            if (isInitialized || !writer->writer_avi_open(filename))
+                return false;
+            foreach (TrackInfo track in tempTrackList)
+                writer->writer_avi_add_track(track);
+            isInitialized = true;
+            return true;
+        }
+
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
         {

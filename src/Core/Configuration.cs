@@ -15,6 +15,12 @@ namespace GarriTor
 
         public double FrameRate { get; set; }
 
+        public int SampleRate { get; set; }
+
+        public int Channels { get; set; }
+
+        public int BitsPerSample { get; set; }
+
         public DecoderSpecificData DecoderSpecificData { get; set; }
     }
 
