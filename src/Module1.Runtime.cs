@@ -213,6 +213,14 @@ internal partial class Module1
         return memory;
     }
 
+    /// <summary>
+    /// A zeroed T in native memory; delete frees it.
+    /// </summary>
+    internal static unsafe T* @new<T>() where T : unmanaged
+    {
+        return (T*)@new((ulong)sizeof(T));
+    }
+
     internal static unsafe void* @new(int size)
     {
         return @new((ulong)size);

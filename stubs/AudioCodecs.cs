@@ -15,7 +15,7 @@ namespace Encoder
 
         public static MPEGAEncoder* New()
         {
-            return (MPEGAEncoder*)Module1.@new((ulong)sizeof(MPEGAEncoder));
+            return Module1.@new<MPEGAEncoder>();
         }
     }
 
@@ -25,7 +25,7 @@ namespace Encoder
 
         public static OpusEncoderImpl* New()
         {
-            return (OpusEncoderImpl*)Module1.@new((ulong)sizeof(OpusEncoderImpl));
+            return Module1.@new<OpusEncoderImpl>();
         }
 
         public void Dispose()
@@ -45,7 +45,7 @@ namespace Encoder
 
         public static VorbisEncoder* New()
         {
-            return (VorbisEncoder*)Module1.@new((ulong)sizeof(VorbisEncoder));
+            return Module1.@new<VorbisEncoder>();
         }
 
         public void Dispose()
@@ -65,7 +65,7 @@ namespace Encoder
 
         public static WMAEncoder* New()
         {
-            return (WMAEncoder*)Module1.@new((ulong)sizeof(WMAEncoder));
+            return Module1.@new<WMAEncoder>();
         }
     }
 }
@@ -83,7 +83,7 @@ namespace Decoder
 
         public static DTSDecoderImpl* New()
         {
-            return (DTSDecoderImpl*)Module1.@new((ulong)sizeof(DTSDecoderImpl));
+            return Module1.@new<DTSDecoderImpl>();
         }
     }
 
@@ -93,7 +93,7 @@ namespace Decoder
 
         public static MPEGADecoder* New()
         {
-            return (MPEGADecoder*)Module1.@new((ulong)sizeof(MPEGADecoder));
+            return Module1.@new<MPEGADecoder>();
         }
     }
 
@@ -103,7 +103,7 @@ namespace Decoder
 
         public static OpusDecoderImpl* New()
         {
-            return (OpusDecoderImpl*)Module1.@new((ulong)sizeof(OpusDecoderImpl));
+            return Module1.@new<OpusDecoderImpl>();
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Decoder
 
         public static VorbisDecoder* New()
         {
-            return (VorbisDecoder*)Module1.@new((ulong)sizeof(VorbisDecoder));
+            return Module1.@new<VorbisDecoder>();
         }
 
         public void Dispose()

@@ -29,7 +29,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe sbyte* ippsALCInit_G169_16s()
     {
-        ALCState_G169* state = (ALCState_G169*)@new((ulong)sizeof(ALCState_G169));
+        ALCState_G169* state = @new<ALCState_G169>();
         state->Gain = 1;
         return (sbyte*)state;
     }

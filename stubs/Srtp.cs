@@ -235,7 +235,7 @@ internal partial class Module1
     {
         if (session == null)
             return srtp_err_status_t.srtp_err_status_bad_param;
-        srtp_ctx_t_* context = (srtp_ctx_t_*)@new((ulong)sizeof(srtp_ctx_t_));
+        srtp_ctx_t_* context = @new<srtp_ctx_t_>();
         context->streams = GCHandle.ToIntPtr(GCHandle.Alloc(new Dictionary<uint, SrtpStream>()));
         srtp_err_status_t status = policy == null ? srtp_err_status_t.srtp_err_status_ok : srtp_add_stream(context, policy);
         if (status != srtp_err_status_t.srtp_err_status_ok)

@@ -64,7 +64,7 @@ namespace GarriTor.Devices
 
         public static VideoCaptureDevice.Internal* New()
         {
-            var p = (VideoCaptureDevice.Internal*)Module1.@new((ulong)sizeof(VideoCaptureDevice.Internal));
+            var p = Module1.@new<VideoCaptureDevice.Internal>();
             p->Device = (long)GCHandle.ToIntPtr(GCHandle.Alloc(new Device()));
             return p;
         }

@@ -214,7 +214,7 @@ namespace Encoder
 
         public static VC1Encoder* New()
         {
-            return (VC1Encoder*)Module1.@new((ulong)sizeof(VC1Encoder));
+            return Module1.@new<VC1Encoder>();
         }
     }
 }
@@ -275,7 +275,7 @@ namespace Decoder
 
         public static VC1Decoder* New()
         {
-            return (VC1Decoder*)Module1.@new((ulong)sizeof(VC1Decoder));
+            return Module1.@new<VC1Decoder>();
         }
     }
 

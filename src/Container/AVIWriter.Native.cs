@@ -128,7 +128,7 @@ namespace Writer
         {
             if (file == 0 || movi != 0 || trackCount == 100 || writer_avi_map_track((uint)track.TrackNumber) != null)
                 return null;
-            AVITrackInfo* t = (AVITrackInfo*)Module1.@new(sizeof(AVITrackInfo));
+            AVITrackInfo* t = Module1.@new<AVITrackInfo>();
             t->TrackNumber = (uint)track.TrackNumber;
             t->StreamIndex = trackCount++;
             t->Handler = WaveFormatTag(track.Codec);

@@ -111,7 +111,7 @@ namespace GarriTor
 
         protected static unsafe void* NewUnmanaged<T>() where T : unmanaged
         {
-            return Module1.@new((ulong)sizeof(T));
+            return Module1.@new<T>();
         }
 
         protected static unsafe void DeleteUnmanaged(void* pointer)
@@ -187,7 +187,7 @@ namespace GarriTor
 
         protected static unsafe void* NewUnmanaged<T>() where T : unmanaged
         {
-            return Module1.@new((ulong)sizeof(T));
+            return Module1.@new<T>();
         }
 
         protected static unsafe void DeleteUnmanaged(void* pointer)

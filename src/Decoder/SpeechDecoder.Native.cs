@@ -43,7 +43,7 @@ namespace Decoder
 
         public static SpeechDecoder* New()
         {
-            return (SpeechDecoder*)Module1.@new((ulong)sizeof(SpeechDecoder));
+            return Module1.@new<SpeechDecoder>();
         }
 
         public static void Delete(SpeechDecoder* decoder)

@@ -164,7 +164,7 @@ namespace GarriTor.Decoder
     {
         public static global::Decoder.VP8Decoder* NewUnmanaged()
         {
-            return (global::Decoder.VP8Decoder*)Module1.@new((ulong)sizeof(global::Decoder.VP8Decoder));
+            return Module1.@new<global::Decoder.VP8Decoder>();
         }
 
         public static void SetCodec(VideoCodecType type, global::Decoder.VP8Decoder* decoder)

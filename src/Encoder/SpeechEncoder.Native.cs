@@ -40,7 +40,7 @@ namespace Encoder
 
         public static SpeechEncoder* New()
         {
-            SpeechEncoder* encoder = (SpeechEncoder*)Module1.@new((ulong)sizeof(SpeechEncoder));
+            SpeechEncoder* encoder = Module1.@new<SpeechEncoder>();
             encoder->InputSampleRate = 8000;
             encoder->InputBits = 16;
             encoder->InputChannels = 1;

@@ -24,7 +24,7 @@ namespace GarriTor.Encoder
     {
         public static global::Encoder.VP8Encoder* NewUnmanaged()
         {
-            return (global::Encoder.VP8Encoder*)Module1.@new((ulong)sizeof(global::Encoder.VP8Encoder));
+            return Module1.@new<global::Encoder.VP8Encoder>();
         }
     }
 

@@ -24,7 +24,7 @@ namespace ImageProcessing
 
         public static ObjectTrackingNative* New()
         {
-            return (ObjectTrackingNative*)Module1.@new((ulong)sizeof(ObjectTrackingNative));
+            return Module1.@new<ObjectTrackingNative>();
         }
 
         public void Init(uint filterSize, uint numScaleLevels, uint scaleWindowSize, float regularizerSpace, float nuSpace, float regularizerScale, float nuScale, float scalePyramidAlpha)

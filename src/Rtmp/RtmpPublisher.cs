@@ -18,7 +18,7 @@ public unsafe struct RtmpPublisher
 
     public static RtmpPublisher* New()
     {
-        RtmpPublisher* publisher = (RtmpPublisher*)Module1.@new((ulong)sizeof(RtmpPublisher));
+        RtmpPublisher* publisher = Module1.@new<RtmpPublisher>();
         publisher->connection = GCHandle.ToIntPtr(GCHandle.Alloc(new Connection()));
         return publisher;
     }

@@ -23,7 +23,7 @@ namespace Signals
 
         public static ToneGenerator* New()
         {
-            ToneGenerator* generator = (ToneGenerator*)Module1.@new((ulong)sizeof(ToneGenerator));
+            ToneGenerator* generator = Module1.@new<ToneGenerator>();
             return generator->Construct();
         }
 
