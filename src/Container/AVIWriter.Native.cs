@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using GarriTor;
+using static Reader.AVIReader;
 
 namespace Writer
 {
@@ -40,11 +41,6 @@ namespace Writer
         private AVITrackInfo* tracks;
         private int trackCount;
         private long movi;
-
-        private static uint FourCC(string s)
-        {
-            return (uint)(s[0] | s[1] << 8 | s[2] << 16 | s[3] << 24);
-        }
 
         private static BinaryWriter Target(long handle)
         {
