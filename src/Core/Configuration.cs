@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace GarriTor
 {
     /// <summary>
@@ -40,6 +42,38 @@ namespace GarriTor
         public OffsetBuffer<byte> ToBinaryRepresentation(DecoderSpecificDataOutputType type)
         {
             return new OffsetBuffer<byte>(data);
+        }
+
+        /// <summary>
+        /// The units of Annex B data, each without its start code (00 00 01 or 00 00 00 01). A
+        /// unit never ends in a zero byte, so the zero that opens a four-byte start code is not
+        /// taken into the unit before it.
+        /// </summary>
+        internal static List<OffsetBuffer<byte>> SplitAnnexB(byte[] annexB)
+        {
+            var units = new List<OffsetBuffer<byte>>();
+            int start = -1;
+            for (int i = 0; i + 2 < annexB.Length; i++)
+            {
+                if (annexB[i] == 0 && annexB[i + 1] == 0 && annexB[i + 2] == 1)
+                {
+                    AddUnit(units, annexB, start, i);
+                    start = i + 3;
+                    i += 2;
+                }
+            }
+            AddUnit(units, annexB, start, annexB.Length);
+            return units;
+        }
+
+        private static void AddUnit(List<OffsetBuffer<byte>> units, byte[] data, int start, int end)
+        {
+            if (start < 0)
+                return;
+            while (end > start && data[end - 1] == 0)
+                end--;
+            if (end > start)
+                units.Add(new OffsetBuffer<byte>(data, start, end - start));
         }
     }
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
+using GarriTor;
 using GarriTor.Rtmp;
 
 /// <summary>
@@ -73,8 +74,8 @@ public unsafe struct RtmpPublisher
         Connection session = Session;
         session.Guard(() =>
         {
-            List<byte[]> sps = new List<byte[]>(), pps = new List<byte[]>();
-            foreach (byte[] unit in Connection.SplitAnnexB(parameterSets ?? new byte[0]))
+            List<OffsetBuffer<byte>> sps = new List<OffsetBuffer<byte>>(), pps = new List<OffsetBuffer<byte>>();
+            foreach (OffsetBuffer<byte> unit in DecoderSpecificData.SplitAnnexB(parameterSets ?? new byte[0]))
             {
                 int type = unit[0] & 0x1F;
                 if (type == 7)
@@ -83,7 +84,7 @@ public unsafe struct RtmpPublisher
                     pps.Add(unit);
             }
 
-            if (sps.Count == 0 || sps[0].Length < 4)
+            if (sps.Count == 0 || sps[0].Count < 4)
                 throw new RtmpException("The H.264 decoder configuration holds no sequence parameter set.");
 
             var tag = new MemoryStream();
@@ -125,13 +126,13 @@ public unsafe struct RtmpPublisher
         }
     }
 
-    private static void WriteUnits(MemoryStream tag, List<byte[]> units)
+    private static void WriteUnits(MemoryStream tag, List<OffsetBuffer<byte>> units)
     {
-        foreach (byte[] unit in units)
+        foreach (OffsetBuffer<byte> unit in units)
         {
-            tag.WriteByte((byte)(unit.Length >> 8));
-            tag.WriteByte((byte)unit.Length);
-            tag.Write(unit, 0, unit.Length);
+            tag.WriteByte((byte)(unit.Count >> 8));
+            tag.WriteByte((byte)unit.Count);
+            tag.Write(unit.Array, unit.Offset, unit.Count);
         }
     }
 
@@ -395,35 +396,6 @@ public unsafe struct RtmpPublisher
             }
 
             return data;
-        }
-
-        /// <summary>
-        /// The NAL units of Annex B data (each behind 00 00 01 or 00 00 00 01).
-        /// </summary>
-        public static List<byte[]> SplitAnnexB(byte[] data)
-        {
-            var starts = new List<int>();
-            for (int i = 0; i + 2 < data.Length; i++)
-            {
-                if (data[i] == 0 && data[i + 1] == 0 && data[i + 2] == 1)
-                    starts.Add(i + 3);
-            }
-
-            var units = new List<byte[]>();
-            for (int n = 0; n < starts.Count; n++)
-            {
-                int end = n + 1 < starts.Count ? starts[n + 1] - 3 : data.Length;
-                if (n + 1 < starts.Count && end > starts[n] && data[end - 1] == 0)
-                    end--;
-                if (end > starts[n])
-                {
-                    byte[] unit = new byte[end - starts[n]];
-                    Array.Copy(data, starts[n], unit, 0, unit.Length);
-                    units.Add(unit);
-                }
-            }
-
-            return units;
         }
 
         /// <summary>

@@ -18,43 +18,26 @@ namespace GarriTor.Container.MP4
         }
 
         /// <summary>
-        /// Reads Annex B data: units behind 00 00 01 or 00 00 00 01 start codes. A unit never ends
-        /// in a zero byte, so the zero that opens a four-byte start code is not taken into the
-        /// unit before it.
+        /// Reads Annex B data (DecoderSpecificData.SplitAnnexB); units of less than two bytes hold
+        /// no HEVC unit header and are left out.
         /// </summary>
         public static HevcDecoderConfigurationRecord Create(byte[] annexB)
         {
             HevcDecoderConfigurationRecord record = new HevcDecoderConfigurationRecord();
-            int start = -1;
-            for (int i = 0; i + 2 < annexB.Length; i++)
+            foreach (OffsetBuffer<byte> unit in DecoderSpecificData.SplitAnnexB(annexB))
             {
-                if (annexB[i] == 0 && annexB[i + 1] == 0 && annexB[i + 2] == 1)
+                if (unit.Count < 2)
+                    continue;
+                int type = (unit[0] >> 1) & 0x3F;
+                NalGroup group = record.NalGroups.Find(g => g.NalUnitType == type);
+                if (group == null)
                 {
-                    if (start >= 0)
-                        record.Add(annexB, start, i);
-                    start = i + 3;
-                    i += 2;
+                    group = new NalGroup { NalUnitType = type };
+                    record.NalGroups.Add(group);
                 }
+                group.Nals.Add(unit);
             }
-            if (start >= 0)
-                record.Add(annexB, start, annexB.Length);
             return record;
-        }
-
-        private void Add(byte[] data, int start, int end)
-        {
-            while (end > start && data[end - 1] == 0)
-                end--;
-            if (end - start < 2)
-                return;
-            int type = (data[start] >> 1) & 0x3F;
-            NalGroup group = NalGroups.Find(g => g.NalUnitType == type);
-            if (group == null)
-            {
-                group = new NalGroup { NalUnitType = type };
-                NalGroups.Add(group);
-            }
-            group.Nals.Add(new OffsetBuffer<byte>(data, start, end - start));
         }
     }
 }
