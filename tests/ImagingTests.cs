@@ -45,20 +45,24 @@ namespace GarriTor.Tests
             Assert.Null(bytesPerPixel == 3 ? ImageTools.Rgb24ToBitmap(null, 4, 2) : ImageTools.ArgbToBitmap(null, 4, 2));
         }
 
+        // 5 pixels a row: 15 bytes packed, 16 in a bitmap row, both ways.
         [Fact]
-        public void OddWidthBitmapBecomesTightlyPackedRgb24()
+        public void OddWidthBitmapBecomesTightlyPackedRgb24AndBack()
         {
-            Color[] colours = { Color.Red, Color.Lime, Color.Blue, Color.White, Color.Black, Color.FromArgb(10, 20, 30) };
-            using (var bmp = new Bitmap(3, 2, PixelFormat.Format24bppRgb))
+            Color[] colours = Enumerable.Range(0, 15).Select(i => Color.FromArgb(i * 17, 255 - i * 9, i * 5 + 3)).ToArray();
+            using (var bmp = new Bitmap(5, 3, PixelFormat.Format24bppRgb))
             {
-                for (int i = 0; i < 6; i++)
-                    bmp.SetPixel(i % 3, i / 3, colours[i]);
+                for (int i = 0; i < 15; i++)
+                    bmp.SetPixel(i % 5, i / 5, colours[i]);
                 PictureMediaBuffer picture = bmp.BitmapToRgb24();
                 Assert.IsType<Rgb24PictureMediaBuffer>(picture);
-                Assert.Equal(new[] { 3, 2, 9 }, new[] { picture.Width, picture.Height, picture.Stride });
+                Assert.Equal(new[] { 5, 3, 15 }, new[] { picture.Width, picture.Height, picture.Stride });
                 Assert.Equal(PictureFormat.Rgb24, picture.Format);
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < 15; i++)
                     Assert.Equal(new[] { colours[i].B, colours[i].G, colours[i].R }, picture.Buffer.ToArray().Skip(i * 3).Take(3));
+                using (Bitmap back = picture.Rgb24ToBitmap())
+                    for (int i = 0; i < 15; i++)
+                        Assert.Equal(colours[i].ToArgb(), back.GetPixel(i % 5, i / 5).ToArgb());
             }
             using (var bmp = new Bitmap(3, 2, PixelFormat.Format32bppArgb))
                 Assert.Throws<InvalidOperationException>(() => bmp.BitmapToRgb24());

@@ -35,18 +35,16 @@ namespace GarriTor.Imaging
 				return null;
 			}
 
-			// The bytes are copied straight to Scan0 with no per-row handling. This matches only
-			// when the input's row layout equals the bitmap stride, e.g. width 640 gives 1920
-			// bytes per row, already a multiple of 4.
 			var bmp = new Bitmap(width, height,PixelFormat.Format24bppRgb);
 			var bitmapData = bmp.LockBits(
 				new Rectangle(0, 0, bmp.Width, bmp.Height), 
 				ImageLockMode.ReadWrite,
 				bmp.PixelFormat);
 			IntPtr bitmapObjectLocation = bitmapData.Scan0;
-			// The copy length comes from the buffer, so the buffer must not be larger than the
-			// locked bitmap memory.
-			Marshal.Copy(input.Buffer.Array, input.Buffer.Offset, bitmapObjectLocation, input.Buffer.Count);
+			// The input is tightly packed (Width*3 bytes a row); a bitmap row is padded to 4 bytes
+			// (width 5 gives 16, not 15), so rows are copied one by one.
+			for (int y = 0; y < height; y++)
+				Marshal.Copy(input.Buffer.Array, input.Buffer.Offset + y * width * 3, bitmapObjectLocation + y * bitmapData.Stride, width * 3);
 			bmp.UnlockBits(bitmapData);
 			return bmp;
 		}
