@@ -23,19 +23,20 @@ namespace GarriTor.Tests
         private static bool Key(int track, int i) => track == 1 || i != 1;
 
         // Also checks the writer's error paths: a track never added or ended, and Init(Stream).
-        private void WriteSample()
+        private void WriteSample(TrackInfo audio = null)
         {
+            audio = audio ?? Audio;
             using (var writer = new AVIWriter())
             {
                 writer.AddTrack(Video);
-                writer.AddTrack(Audio);
+                writer.AddTrack(audio);
                 Assert.True(writer.Init(path));
                 for (int i = 0; i < 3; i++)
-                    foreach (TrackInfo track in new[] { Video, Audio })
+                    foreach (TrackInfo track in new[] { Video, audio })
                         Assert.True(writer.WriteTrack(track, new MediaBuffer<byte>(Frame(track.TrackNumber, i)) { IsKeyFrame = Key(track.TrackNumber, i) }));
                 Assert.False(writer.WriteTrack(new TrackInfo { TrackNumber = 5 }, new MediaBuffer<byte>(new byte[4])));
                 writer.EndTrack(Video);
-                writer.EndTrack(Audio);
+                writer.EndTrack(audio);
                 Assert.False(writer.WriteTrack(Video, new MediaBuffer<byte>(new byte[4])));
                 Assert.Throws<InvalidOperationException>(() => writer.Init(new MemoryStream()));
             }
@@ -57,10 +58,15 @@ namespace GarriTor.Tests
             return chunks;
         }
 
-        [Fact]
-        public void WriterMakesRiffAviWithHeadersMoviAndKeyFlaggedIndex()
+        // The audio stream's layout: tag, scale, rate, length, sample size, bytes a second and block
+        // align; blocks of samples for PCM and mu-law, one whole MP3 frame (576 samples at 8 kHz) a chunk.
+        [Theory]
+        [InlineData(Codec.PCM, 16, 1, 2, 16000, 960, 2, 16000)]
+        [InlineData(Codec.PCMU, 8, 7, 1, 8000, 1920, 1, 8000)]
+        [InlineData(Codec.MP3, 16, 0x55, 576, 8000, 3, 0, 8888)]
+        public void WriterMakesRiffAviWithHeadersMoviAndKeyFlaggedIndex(Codec codec, int bits, int tag, int scale, int rate, int length, int sampleSize, int byteRate)
         {
-            WriteSample();
+            WriteSample(new TrackInfo { TrackNumber = 1, Codec = codec, SampleRate = 8000, Channels = 1, BitsPerSample = bits });
             byte[] data = File.ReadAllBytes(path);
             Assert.Equal("RIFF", Encoding.ASCII.GetString(data, 0, 4));
             Assert.Equal(data.Length - 8, BitConverter.ToInt32(data, 4));
@@ -72,6 +78,12 @@ namespace GarriTor.Tests
             Assert.Equal(2, BitConverter.ToInt32(data, hdrl[0].Item2 + 24));
             foreach (var strl in hdrl.Skip(1))
                 Assert.Equal(new[] { "strh", "strf" }, Chunks(data, strl.Item2 + 4, strl.Item2 + strl.Item3).Select(c => c.Item1));
+            var audio = Chunks(data, hdrl[2].Item2 + 4, hdrl[2].Item2 + hdrl[2].Item3);
+            Assert.Equal("auds", Encoding.ASCII.GetString(data, audio[0].Item2, 4));
+            Assert.Equal(new[] { scale, rate, length, sampleSize }, new[] { 20, 24, 32, 44 }.Select(o => BitConverter.ToInt32(data, audio[0].Item2 + o)));
+            int strf = audio[1].Item2;
+            Assert.Equal(new[] { tag, 1, 8000, byteRate, sampleSize == 0 ? scale : sampleSize },
+                new[] { BitConverter.ToUInt16(data, strf), BitConverter.ToUInt16(data, strf + 2), BitConverter.ToInt32(data, strf + 4), BitConverter.ToInt32(data, strf + 8), BitConverter.ToUInt16(data, strf + 12) });
             Assert.Equal(6, Chunks(data, top[1].Item2 + 4, top[1].Item2 + top[1].Item3).Count);
             int idx1 = top[2].Item2;
             Assert.Equal(96, top[2].Item3);

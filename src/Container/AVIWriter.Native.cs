@@ -23,7 +23,7 @@ namespace Writer
         public uint Scale, Rate, SampleSize;
         public uint Frames, Bytes, MaxChunk;
 
-        public uint Length => Audio ? Bytes / SampleSize : Frames;
+        public uint Length => Audio && SampleSize != 0 ? Bytes / SampleSize : Frames;
 
         public uint FormatSize => Audio ? 18u : 40u;
     }
@@ -55,7 +55,9 @@ namespace Writer
             switch (codec)
             {
                 case Codec.PCM: return 1;
+                case Codec.PCM_Float: return 3;
                 case Codec.PCMA: case Codec.PCM1A: return 6;
+                case Codec.PCMU: return 7;
                 case Codec.MP3: case Codec.MP3WAY: return 0x55;
                 case Codec.WMA: return 0x161;
                 default: return 0;
@@ -116,9 +118,9 @@ namespace Writer
 
         /// <summary>
         /// Adds a stream for the track, after those added before: audio for a codec with a wave
-        /// format tag, whose blocks hold one sample of every channel, else video at the track's
-        /// frame rate. Null before the file is open, once frames are written, or for a track
-        /// number added already.
+        /// format tag, whose blocks hold one sample of every channel (MP3: one whole frame of
+        /// 1152 samples, 576 below 32 kHz, a chunk), else video at the track's frame rate. Null
+        /// before the file is open, once frames are written, or for a track number added already.
         /// </summary>
         public AVITrackInfo* writer_avi_add_track(TrackInfo track)
         {
@@ -136,6 +138,12 @@ namespace Writer
                 t->BitsPerSample = track.BitsPerSample;
                 t->SampleSize = t->Scale = (uint)Math.Max(1, track.Channels * track.BitsPerSample / 8);
                 t->Rate = (uint)track.SampleRate * t->Scale;
+                if (t->Handler == 0x55)
+                {
+                    t->SampleSize = 0;
+                    t->Scale = track.SampleRate >= 32000 ? 1152u : 576u;
+                    t->Rate = (uint)track.SampleRate;
+                }
             }
             else
             {
@@ -257,7 +265,8 @@ namespace Writer
                     w.Write((ushort)t->Handler);
                     w.Write((ushort)t->Channels);
                     w.Write(t->SampleRate);
-                    w.Write(t->Rate);
+                    // Bytes a second: Rate for blocks of samples, else from the frames written.
+                    w.Write(t->SampleSize != 0 ? t->Rate : t->Frames == 0 ? 0u : (uint)((ulong)t->Bytes * t->Rate / ((ulong)t->Frames * t->Scale)));
                     w.Write((ushort)t->Scale);
                     w.Write((ushort)t->BitsPerSample);
                     w.Write((ushort)0);
