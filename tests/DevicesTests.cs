@@ -156,6 +156,35 @@ namespace GarriTor.Tests
             }
         }
 
+        // A borderless form of a known colour at a known place, read back from the screen.
+        [Fact]
+        public void DesktopCaptureGivesTheScreenAsItIs()
+        {
+            using (var desktop = new DesktopCapture())
+            using (var form = new Form { FormBorderStyle = FormBorderStyle.None, BackColor = System.Drawing.Color.FromArgb(200, 40, 90), TopMost = true,
+                StartPosition = FormStartPosition.Manual, Location = new System.Drawing.Point(300, 200), Size = new System.Drawing.Size(120, 80) })
+            {
+                ScreenCaptureDeviceInformation screen = desktop.GetDeviceList()[0];
+                ScreenCaptureDeviceFormat format = desktop.SelectDevice(screen)[0];
+                Assert.Null(desktop.GetFrame());
+                desktop.SelectCaptureDeviceFormat(format);
+                form.Show();
+                for (int i = 0; i < 25; i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(20);
+                }
+                var first = Assert.IsType<Rgb24PictureMediaBuffer>(desktop.GetFrame());
+                var second = Assert.IsType<Rgb24PictureMediaBuffer>(desktop.GetFrame());
+                Assert.Equal(new[] { screen.Bounds.Width, screen.Bounds.Height, screen.Bounds.Width * 3 }, new[] { first.Width, first.Height, first.Stride });
+                int at = (240 - screen.Bounds.Y) * first.Stride + (360 - screen.Bounds.X) * 3;
+                Assert.Equal(new byte[] { 90, 40, 200 }, first.Buffer.Array.Skip(at).Take(3));
+                Assert.Equal(TimeSpan.Zero, first.StartTime);
+                Assert.Equal(first.EndTime, second.StartTime);
+                Assert.True(second.EndTime > second.StartTime);
+            }
+        }
+
         [Fact]
         public void AudioDeviceInfoKeepsItsValues()
         {

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using GarriTor.Helpers;
+using GarriTor.Imaging;
 
 namespace GarriTor.Devices
 {
@@ -112,6 +113,40 @@ namespace GarriTor.Devices
             // The format is stored without validation and the call always returns true.
             this.selectedFormat = format;
             return true;
+        }
+
+        /// <summary>
+        /// The selected screen as it is now, an RGB24 picture of the selected format's size; null
+        /// before a format is selected, or when the screen cannot be read (OnAccessLost is raised
+        /// then). Each frame starts where the previous one ended and lasts the time since the
+        /// previous one was read; the first lasts one frame interval of the format.
+        /// </summary>
+        public override unsafe MediaBuffer<byte> GetFrame()
+        {
+            var screen = selectedDevice as ScreenCaptureDeviceInformation;
+            if (selectedFormat == null || screen == null)
+            {
+                return null;
+            }
+            var area = new System.Drawing.Rectangle(screen.Bounds.X, screen.Bounds.Y, selectedFormat.Width, selectedFormat.Height);
+            PictureMediaBuffer frame;
+            using (System.Drawing.Bitmap bitmap = pimpl->CDesktopCapture_capture(area))
+            {
+                if (bitmap == null)
+                {
+                    raise_OnAccessLost(this);
+                    return null;
+                }
+                frame = bitmap.BitmapToRgb24();
+            }
+            this.isObjectInitialized = true;
+            DateTime now = DateTime.UtcNow;
+            frame.StartTime = previousFrameEndTime;
+            frame.EndTime = previousFrameEndTime + (numberOfCapturedFrames == 0 ? TimeSpan.FromSeconds(1.0 / selectedFormat.Framerate) : now - previousFrameArrivalTime);
+            previousFrameArrivalTime = now;
+            previousFrameEndTime = frame.EndTime;
+            numberOfCapturedFrames++;
+            return frame;
         }
 
         [HandleProcessCorruptedStateExceptions]

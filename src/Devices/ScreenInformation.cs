@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Windows.Forms;
 
 namespace GarriTor.Devices
@@ -63,7 +66,7 @@ namespace GarriTor.Devices
 
     /// <summary>
     /// The native desktop capture: 16 bytes, as DesktopCapture allocates them. Init marks it set
-    /// up and notes the number of screens; end clears it.
+    /// up and notes the number of screens; capture reads an area of the screen; end clears it.
     /// </summary>
     public unsafe struct InternalDesktopCapture
     {
@@ -78,6 +81,29 @@ namespace GarriTor.Devices
             fixed (InternalDesktopCapture* self = &this)
             {
                 return self;
+            }
+        }
+
+        /// <summary>
+        /// The area of the screen as it is now, in a 24-bit bitmap; null when the screen cannot be
+        /// read.
+        /// </summary>
+        public Bitmap CDesktopCapture_capture(Rectangle area)
+        {
+            var bitmap = new Bitmap(area.Width, area.Height, PixelFormat.Format24bppRgb);
+            try
+            {
+                using (Graphics graphics = Graphics.FromImage(bitmap))
+                {
+                    graphics.CopyFromScreen(area.Location, Point.Empty, area.Size);
+                }
+                return bitmap;
+            }
+            catch (Exception e) when (e is Win32Exception || e is InvalidOperationException)
+            {
+                // Windows refuses a locked or secure desktop; X11 gives no image of the area.
+                bitmap.Dispose();
+                return null;
             }
         }
 
