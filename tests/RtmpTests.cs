@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -27,12 +28,13 @@ namespace GarriTor.Tests
             };
         }
 
-        private static void Publish(RtmpServer server, RtmpPublisherConfiguration configuration)
+        private static void Publish(RtmpServer server, RtmpPublisherConfiguration configuration, Action<RtmpPublish> frames = null)
         {
             using (var publish = new RtmpPublish())
             {
                 publish.Init(configuration);
                 publish.StartPublish();
+                frames?.Invoke(publish);
                 publish.StopPublish();
             }
 
@@ -76,11 +78,40 @@ namespace GarriTor.Tests
             }
         }
 
+        // A key frame of two NAL units, an AAC frame, then an inter frame of 300 bytes (three
+        // chunks) past 0xFFFFFF ms, where the timestamp is extended.
         [Fact]
-        public void StartPublishBeforeInitThrows()
+        public void FramesArriveAsFlvTagsAtTheirTimes()
+        {
+            byte[] slice = new byte[] { 0x41 }.Concat(Enumerable.Range(1, 299).Select(i => (byte)(i % 7 + 1))).ToArray();
+            using (var server = new RtmpServer(0))
+            {
+                Publish(server, Configuration(Url(server, "live"), true), publish =>
+                {
+                    publish.PublishVideoFrame(new MediaBuffer<byte>(new byte[] { 0, 0, 0, 1, 0x65, 0x88, 0x84, 0, 0, 1, 0x06, 0x05 }) { IsKeyFrame = true });
+                    publish.PublishAudioFrame(new MediaBuffer<byte>(new byte[] { 0x21, 0x10, 0x04 }) { StartTime = TimeSpan.FromMilliseconds(23.2) });
+                    publish.PublishVideoFrame(new MediaBuffer<byte>(new byte[] { 0, 0, 1 }.Concat(slice).ToArray()) { StartTime = TimeSpan.FromHours(5) });
+                });
+
+                List<RtmpMessage> frames = server.Media.Skip(2).ToList();
+                Assert.Equal(new byte[] { 9, 8, 9 }, frames.Select(m => m.Type));
+                Assert.Equal(new uint[] { 0, 23, 18000000 }, frames.Select(m => m.Timestamp));
+                Assert.Equal(new byte[] { 0x17, 1, 0, 0, 0, 0, 0, 0, 3, 0x65, 0x88, 0x84, 0, 0, 0, 2, 0x06, 0x05 }, frames[0].Payload);
+                Assert.Equal(new byte[] { 0xAF, 1, 0x21, 0x10, 0x04 }, frames[1].Payload);
+                Assert.Equal(new byte[] { 0x27, 1, 0, 0, 0, 0, 0, 1, 44 }.Concat(slice), frames[2].Payload);
+            }
+        }
+
+        [Fact]
+        public void StartPublishBeforeInitAndFramesBeforeStartPublishThrow()
         {
             using (var publish = new RtmpPublish())
+            {
                 Assert.Throws<RtmpException>(() => publish.StartPublish());
+                publish.Init(Configuration("rtmp://localhost/live/key1", true));
+                Assert.Throws<RtmpException>(() => publish.PublishVideoFrame(new MediaBuffer<byte>(new byte[] { 0, 0, 1, 0x65 })));
+                Assert.Throws<RtmpException>(() => publish.PublishAudioFrame(new MediaBuffer<byte>(new byte[] { 0x21 })));
+            }
         }
 
         [Fact]

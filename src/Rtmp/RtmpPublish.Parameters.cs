@@ -1,5 +1,7 @@
 namespace GarriTor.Rtmp
 {
+    using System;
+
     public unsafe partial class RtmpPublish
     {
         /// <summary>
@@ -11,6 +13,42 @@ namespace GarriTor.Rtmp
             publisherConfiguration = configuration;
             this.pub->SetServerUrl(configuration.ServerUrl);
             initCalled = true;
+        }
+
+        /// <summary>
+        /// Sends a video frame: one H.264 access unit in Annex B, as H264Encoder gives it, a key
+        /// frame when IsKeyFrame is set, at its StartTime.
+        /// </summary>
+        public void PublishVideoFrame(MediaBuffer<byte> frame)
+        {
+            if (!startPublishCalled)
+            {
+                throw new RtmpException("StartPublish must be called before PublishVideoFrame can be called.");
+            }
+
+            this.pub->PublishVideoFrame(frame.Buffer.ToArray(), frame.IsKeyFrame, Timestamp(frame));
+        }
+
+        /// <summary>
+        /// Sends an audio frame: one raw AAC frame of the configured AudioSpecificConfig, at its
+        /// StartTime.
+        /// </summary>
+        public void PublishAudioFrame(MediaBuffer<byte> frame)
+        {
+            if (!startPublishCalled)
+            {
+                throw new RtmpException("StartPublish must be called before PublishAudioFrame can be called.");
+            }
+
+            this.pub->PublishAudioFrame(frame.Buffer.ToArray(), Timestamp(frame));
+        }
+
+        /// <summary>
+        /// The frame's StartTime in whole milliseconds, the RTMP timestamp.
+        /// </summary>
+        private static uint Timestamp(MediaBuffer<byte> frame)
+        {
+            return (uint)Math.Round(frame.StartTime.TotalMilliseconds);
         }
 
         /// <summary>

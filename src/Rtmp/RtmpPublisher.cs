@@ -9,8 +9,8 @@ using GarriTor.Rtmp;
 
 /// <summary>
 /// The native RTMP client behind RtmpPublish: it connects to the server, does the handshake,
-/// sends connect, createStream and publish, then the metadata and the sequence headers, and
-/// deleteStream when the publication stops. The connection lives in a managed object that the
+/// sends connect, createStream and publish, then the metadata and the sequence headers, the
+/// frames at their times, and deleteStream when the publication stops. The connection lives in a managed object that the
 /// struct holds through a GCHandle.
 /// </summary>
 public unsafe struct RtmpPublisher
@@ -108,6 +108,40 @@ public unsafe struct RtmpPublisher
             Buffer.BlockCopy(audioSpecificConfig, 0, tag, 2, audioSpecificConfig.Length);
         Connection session = Session;
         session.Guard(() => session.SendOnStream(Connection.AudioMessage, tag));
+    }
+
+    /// <summary>
+    /// Sends an H.264 access unit (Annex B) as an AVC NALU video tag, key frame or inter frame,
+    /// its NAL units with the 4-byte lengths the sequence header announces.
+    /// </summary>
+    public void PublishVideoFrame(byte[] accessUnit, bool keyFrame, uint timestamp)
+    {
+        Connection session = Session;
+        session.Guard(() =>
+        {
+            var tag = new MemoryStream();
+            tag.Write(new byte[] { (byte)(keyFrame ? 0x17 : 0x27), 1, 0, 0, 0 }, 0, 5);
+            foreach (OffsetBuffer<byte> unit in DecoderSpecificData.SplitAnnexB(accessUnit))
+            {
+                tag.Write(new[] { (byte)(unit.Count >> 24), (byte)(unit.Count >> 16), (byte)(unit.Count >> 8), (byte)unit.Count }, 0, 4);
+                tag.Write(unit.Array, unit.Offset, unit.Count);
+            }
+
+            session.SendOnStream(Connection.VideoMessage, tag.ToArray(), timestamp);
+        });
+    }
+
+    /// <summary>
+    /// Sends a raw AAC frame as an audio tag.
+    /// </summary>
+    public void PublishAudioFrame(byte[] frame, uint timestamp)
+    {
+        byte[] tag = new byte[2 + frame.Length];
+        tag[0] = 0xAF;
+        tag[1] = 1;
+        Buffer.BlockCopy(frame, 0, tag, 2, frame.Length);
+        Connection session = Session;
+        session.Guard(() => session.SendOnStream(Connection.AudioMessage, tag, timestamp));
     }
 
     public void StopPublish()
@@ -223,11 +257,11 @@ public unsafe struct RtmpPublisher
                 throw new RtmpException("The server refused to publish " + key + ": " + Describe(status));
         }
 
-        public void SendOnStream(byte type, byte[] payload)
+        public void SendOnStream(byte type, byte[] payload, uint timestamp = 0)
         {
             if (stream == null)
                 throw new RtmpException("The publication has not started.");
-            Send(type, type == DataMessage ? 4 : type == VideoMessage ? 6 : 7, streamId, payload);
+            Send(type, type == DataMessage ? 4 : type == VideoMessage ? 6 : 7, streamId, payload, timestamp);
         }
 
         /// <summary>
@@ -313,19 +347,23 @@ public unsafe struct RtmpPublisher
         }
 
         /// <summary>
-        /// Writes a message as chunks: a type 0 header, then type 3 headers between the pieces.
-        /// Everything this client sends has timestamp 0.
+        /// Writes a message as chunks: a type 0 header with the timestamp in milliseconds, then
+        /// type 3 headers between the pieces. From 0xFFFFFF on, the timestamp follows each header
+        /// as an extended timestamp.
         /// </summary>
-        private void Send(byte type, int chunkStream, uint messageStream, byte[] payload)
+        private void Send(byte type, int chunkStream, uint messageStream, byte[] payload, uint timestamp = 0)
         {
+            uint time = Math.Min(timestamp, 0xFFFFFF);
+            byte[] extended = timestamp < 0xFFFFFF ? new byte[0] : new[] { (byte)(timestamp >> 24), (byte)(timestamp >> 16), (byte)(timestamp >> 8), (byte)timestamp };
             var chunks = new MemoryStream();
             chunks.WriteByte((byte)chunkStream);
-            chunks.Write(new byte[] { 0, 0, 0, (byte)(payload.Length >> 16), (byte)(payload.Length >> 8), (byte)payload.Length, type }, 0, 7);
+            chunks.Write(new byte[] { (byte)(time >> 16), (byte)(time >> 8), (byte)time, (byte)(payload.Length >> 16), (byte)(payload.Length >> 8), (byte)payload.Length, type }, 0, 7);
             chunks.Write(BitConverter.GetBytes(messageStream), 0, 4);
             for (int offset = 0; offset < payload.Length; offset += OutChunkSize)
             {
                 if (offset > 0)
                     chunks.WriteByte((byte)(0xC0 | chunkStream));
+                chunks.Write(extended, 0, extended.Length);
                 chunks.Write(payload, offset, Math.Min(OutChunkSize, payload.Length - offset));
             }
 
