@@ -136,13 +136,15 @@ namespace Writer
                 t->SampleRate = track.SampleRate;
                 t->Channels = track.Channels;
                 t->BitsPerSample = track.BitsPerSample;
-                t->SampleSize = t->Scale = (uint)Math.Max(1, track.Channels * track.BitsPerSample / 8);
-                t->Rate = (uint)track.SampleRate * t->Scale;
                 if (t->Handler == 0x55)
                 {
-                    t->SampleSize = 0;
                     t->Scale = track.SampleRate >= 32000 ? 1152u : 576u;
                     t->Rate = (uint)track.SampleRate;
+                }
+                else
+                {
+                    t->SampleSize = t->Scale = (uint)Math.Max(1, track.Channels * track.BitsPerSample / 8);
+                    t->Rate = (uint)track.SampleRate * t->Scale;
                 }
             }
             else
