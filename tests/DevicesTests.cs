@@ -35,7 +35,10 @@ namespace GarriTor.Tests
 
                 PictureMediaBuffer sample = null;
                 var sampled = new ManualResetEventSlim();
+                EventHandler<VideoCaptureEventArgs> other = (s, e) => { };
                 camera.OnSampleAvailable += (s, e) => { sample = e.Sample; sampled.Set(); };
+                camera.OnSampleAvailable += other;
+                camera.OnSampleAvailable -= other;
                 Assert.True(camera.Start());
                 Assert.Null(camera.GetFrame());
                 var clock = Stopwatch.StartNew();

@@ -140,6 +140,8 @@ namespace GarriTor.Tests
                 encoder.CompatibilityMode = false;
                 encoder.InputSampleRate = 44100;
                 Assert.Equal(44100, encoder.InputSampleRate);
+                encoder.SetCodec(Codec.PCMA);
+                Assert.False(encoder.Init());
             }
             using (SpeechEncoder encoder = new SpeechEncoder())
             {

@@ -218,7 +218,7 @@ namespace GarriTor.Tests
         [Fact]
         public void AudioCodecsAreMadeWithTheirCodecAndReleasedOnce()
         {
-            var expected = new Dictionary<Codec, Codec> { { Codec.WMA_Pro, Codec.WMA_Pro }, { Codec.WMA_V9, Codec.WMA_Pro },
+            var expected = new Dictionary<Codec, Codec> { { Codec.WMA_Pro, Codec.WMA_Pro }, { Codec.WMA_V9, Codec.WMA_V9 },
                 { Codec.AAC, Codec.AAC }, { Codec.MP3, Codec.MP3 }, { Codec.Vorbis, Codec.Vorbis }, { Codec.Opus, Codec.Opus } };
             Assert.Null(AudioEncoderFactory.CreateEncoder(Codec.PCMA));
             var codecs = new List<IDisposable>();

@@ -51,7 +51,7 @@ namespace GarriTor.Decoder
         {
 
             MemoryStream stream = new MemoryStream(inputBuffer.Buffer.Array,
-                                                          0,
+                                                          inputBuffer.Buffer.Offset,
                                                           inputBuffer.Buffer.Count);
 
 

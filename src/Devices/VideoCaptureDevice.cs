@@ -23,7 +23,7 @@ namespace GarriTor.Devices
 
         /// <summary>
         /// Adding a handler also hands nativeVideoCaptureCallback to the native capture. Removing
-        /// one passes null to the native side.
+        /// the last one passes null to the native side.
         /// </summary>
         public unsafe event EventHandler<VideoCaptureEventArgs> OnSampleAvailable
         {
@@ -37,7 +37,8 @@ namespace GarriTor.Devices
             {
                 this._e = (EventHandler<VideoCaptureEventArgs>)Delegate.Remove(this._e, value);
 
-                VideoCaptureApi.OnSampleAvailableRemove(pimpl, null);
+                if (this._e == null)
+                    VideoCaptureApi.OnSampleAvailableRemove(pimpl, null);
             }
         }
         private EventHandler<VideoCaptureEventArgs> _e;
@@ -223,16 +224,16 @@ namespace GarriTor.Devices
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                if (isDeviceLost == false)
+                if (isDeviceLost == true)
                 {
-                    return false;
+                    return true;
                 }
 
                 bool ret = VideoCaptureApi.IsCaptureDeviceLost(pimpl);
 
                 isDeviceLost = ret;
 
-                return !ret;
+                return ret;
             }
         }
 
@@ -242,8 +243,9 @@ namespace GarriTor.Devices
         }
 
         /// <summary>
-        /// Returns null unless the dialog closes with OK. Otherwise it returns the dialog's own
-        /// instance, whose device and format were already applied by the combo box handlers.
+        /// Returns null unless the dialog closes with OK; the dialog and its device are then
+        /// released. Otherwise it returns the dialog's own instance, whose device and format were
+        /// already applied by the combo box handlers.
         /// </summary>
         public static VideoCaptureDevice ShowSelectionDialog()
         {
@@ -251,6 +253,8 @@ namespace GarriTor.Devices
 
             if (dialog.ShowDialog() != DialogResult.OK)
             {
+                dialog.GetSelectedDevice().Dispose();
+                dialog.Dispose();
                 return null;
             }
 

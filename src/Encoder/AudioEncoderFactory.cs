@@ -16,9 +16,9 @@ namespace GarriTor.Encoder
             {
                 case Codec.WMA_Pro:
                     return new WMAProEncoder();
-                // WMA_V9 also maps to WMAProEncoder, whose constructor sets its Codec to WMA_Pro.
+                // WMA_V9 also maps to WMAProEncoder, whose Codec is then set to WMA_V9.
                 case Codec.WMA_V9:
-                    return new WMAProEncoder();
+                    return new WMAProEncoder { Codec = Codec.WMA_V9 };
                 case Codec.AAC:
                     return new AACEncoder();
                 case Codec.MP3:

@@ -143,8 +143,7 @@ namespace GarriTor.Encoder
             // returns what was passed in.
             sdCodec = codec;
 
-            // A codec with no case here leaves encoderCodec unchanged: the previous choice, or the
-            // enum default on the first call.
+            // A codec with no case here sets encoderCodec to None, which the native Init refuses.
             switch (codec)
             {
                 case GarriTor.Codec.ILBC13K3:
@@ -192,10 +191,12 @@ namespace GarriTor.Encoder
                 case GarriTor.Codec.SPEEX:
                     encoderCodec = global::Encoder.SpeechEncoder.CodecTypes.SPEEX;
                     break;
+                default:
+                    encoderCodec = global::Encoder.SpeechEncoder.CodecTypes.None;
+                    break;
             }
 
-            // isCodecSet becomes true even for an unmapped codec, so Init's precondition cannot
-            // catch that case.
+            // isCodecSet becomes true even for an unmapped codec; Init then returns false.
             this.encoder->SetCodec(encoderCodec);
             isCodecSet = true;                       
         }

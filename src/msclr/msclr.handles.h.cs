@@ -72,13 +72,14 @@ namespace msclr
             {
                 if (disposing)
                 {
-                    // Both dispose paths release the same native pointer through te_free.
+                    // Both dispose paths release the same native pointer through te_free, once.
                     Module1.te_free(this._ptr);
                 }
                 else
                 {
                     Cleanup();
                 }
+                this._ptr = null;
             }
 
             public void Dispose()
