@@ -73,6 +73,8 @@ namespace GarriTor.Decoder
         public override VideoDecoderConfiguration Init(VideoDecoderConfiguration configuration)
         {
             base.Init(configuration);
+            if (decoder != null)
+                decoder.Dispose();
 
             // The hardware decoder is used only when the configuration asks for it, the system is
             // Windows 8 or later, and it is not a server edition. Anything else falls back to

@@ -52,7 +52,7 @@ namespace GarriTor.Decoder
 				if (!complete)
 				{
 					// A failed constructor disposes at once; the release pass then tolerates a
-					// zero inner pointer.
+					// null wrapper or a zero inner pointer.
 					Dispose();
 				}
 			}
@@ -81,6 +81,8 @@ namespace GarriTor.Decoder
 		/// </summary>
 		unsafe void WrapDisposingCode_firstPrivatePass()
 		{
+			if (pimpl == null)
+				return;
 			global::Decoder.H265Decoder* timpl = (global::Decoder.H265Decoder*)(*(long*)pimpl);
 			// A zero slot means the inner decoder was never made or is already gone, so it is
 			// skipped.

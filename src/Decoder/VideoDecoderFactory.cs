@@ -104,8 +104,10 @@ namespace GarriTor.Decoder
                   dec.Init(config);
                   {
                     bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
-                    // If initialisation fails, this fails the precondition, so a decoder is
-                    // returned only when its status is Ok.
+                    // If initialisation fails, the decoder is released and the precondition
+                    // fails, so a decoder is returned only when its status is Ok.
+                    if (!cond)
+                        dec.Dispose();
                     Precondition.Evaluate(cond, "Failed to initialize decoder.");
                   }
 
@@ -124,6 +126,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -141,6 +145,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -156,6 +162,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -174,6 +182,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -208,6 +218,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -229,6 +241,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 
@@ -241,6 +255,8 @@ namespace GarriTor.Decoder
                     dec.Init(config);
                     {
                       bool cond = config.InitializationStatus == GarriTor.CodecOperationStatus.Ok;
+                      if (!cond)
+                          dec.Dispose();
                       Precondition.Evaluate(cond, "Failed to initialize decoder.");
                     }
 

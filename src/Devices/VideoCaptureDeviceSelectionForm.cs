@@ -104,6 +104,7 @@ namespace GarriTor.Devices
 
                 width = newWidth;
             }
+            g.Dispose();
 
             senderComboBox.DropDownWidth = width;
         }

@@ -22,6 +22,11 @@ namespace GarriTor.Encoder
 
             base.Codec = Codec.Opus;
         }
+
+        ~OpusEncoder()
+        {
+            Dispose(false);
+        }
         private void IDispose()
         {
             if (!this.m_isDisposed)

@@ -59,7 +59,7 @@ namespace GarriTor.Signals
         }
 
 
-        void Finalizer()
+        ~DTMFDetector()
         {
             this.Destructor();
         }
@@ -183,7 +183,7 @@ namespace GarriTor.Signals
         }
 
 
-        void Finalizer()
+        ~DTMFGenerator()
         {
             this.Destructor();
         }
