@@ -39,9 +39,9 @@ namespace GarriTor
         }
     }
 
-    class LogFactory2 : LogFactoryBase
+    class NamedLogFactory : LogFactoryBase
     {
-        public LogFactory2(string loggerName): base(loggerName)
+        public NamedLogFactory(string loggerName): base(loggerName)
         {
         }
     }

@@ -69,9 +69,9 @@ internal partial class Module1
         {
             // The decrement result is taken before UninitializeAppDomain runs. Only the caller
             // that brings ckn to zero calls ecv.
-            bool value = Interlocked.Decrement(ref ckn) == 0;
+            bool lastModule = Interlocked.Decrement(ref ckn) == 0;
             UninitializeAppDomain();
-            if (value)
+            if (lastModule)
             {
                 ecv();
             }
@@ -90,9 +90,9 @@ internal partial class Module1
     {
         try
         {
-            bool value = Interlocked.Decrement(ref ckn) == 0;
+            bool lastModule = Interlocked.Decrement(ref ckn) == 0;
             UninitializeAppDomain();
-            if (value)
+            if (lastModule)
             {
                 ecv();
             }
@@ -126,9 +126,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void Initialize(b.LanguageSupport* d)
     {
-        // flag records whether ckn was actually incremented, so Cleanup never decrements a count
+        // incremented records whether ckn was actually raised, so Cleanup never decrements a count
         // it did not raise.
-        bool flag = false;
+        bool incremented = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -142,13 +142,13 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref ckn);
-                flag = true;
+                incremented = true;
             }
             ecs(d);
         }
         catch (Exception innerException)
         {
-            if (flag)
+            if (incremented)
             {
                 Cleanup(d, innerException);
             }
@@ -158,7 +158,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (incremented)
             {
                 Cleanup(d, null);
             }

@@ -44,7 +44,7 @@ namespace GarriTor.Container
         /// The disposed flag makes this idempotent, so repeated Dispose calls do not close the
         /// reader twice.
         /// </summary>
-        void Finalizer()
+        void Cleanup()
         {
             if (!m_isDisposed)
             {
@@ -54,7 +54,7 @@ namespace GarriTor.Container
         }
 
 
-        void Destructor()
+        void Deinit()
         {
             Close();
         }
@@ -172,7 +172,7 @@ namespace GarriTor.Container
             {
                 // Disposing goes through the flag-guarded path, while the finalizer path closes
                 // the reader directly.
-                Finalizer();
+                Cleanup();
             }
             else
             {

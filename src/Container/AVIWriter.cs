@@ -38,17 +38,17 @@ namespace GarriTor.Container
 
         bool isInitialized;
 
-        void Finalizer()
+        void Cleanup()
         {
             if (!m_isDisposed)
             {
-                Destructor();
+                Deinit();
                 m_isDisposed = true;
             }
         }
 
 
-        unsafe void Destructor()
+        unsafe void Deinit()
         {
             Writer.AVICapsule* pi = writer;
             if (pi != null)
@@ -135,11 +135,11 @@ namespace GarriTor.Container
         {
             if (disposing)
             {
-                Finalizer();
+                Cleanup();
             }
             else
             {
-                Destructor();
+                Deinit();
             }
         }
 

@@ -27,7 +27,7 @@ namespace GarriTor.Decoder
         {
             m_isDisposed = false;
             global::Decoder.AC3Decoder* ptr = (global::Decoder.AC3Decoder*)Module1.@new(616uL);
-            bool flag = false;
+            bool constructed = false;
             global::Decoder.AC3Decoder* value;
             try
             {
@@ -39,11 +39,11 @@ namespace GarriTor.Decoder
                 {
                     value = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.delete(ptr, 616uL);
                 }

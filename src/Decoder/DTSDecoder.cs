@@ -22,7 +22,7 @@ namespace GarriTor.Decoder
             decoder = global::Decoder.DTSDecoderImpl.New();
             DelegateInvocation.Invoke();
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -39,7 +39,7 @@ namespace GarriTor.Decoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -24,7 +24,7 @@ namespace GarriTor.Decoder
 
             DelegateInvocation.Invoke();
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -41,7 +41,7 @@ namespace GarriTor.Decoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

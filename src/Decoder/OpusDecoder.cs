@@ -21,7 +21,7 @@ namespace GarriTor.Decoder
             decoder = global::Decoder.OpusDecoderImpl.New();
             DelegateInvocation.Invoke();
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -58,7 +58,7 @@ namespace GarriTor.Decoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -29,7 +29,7 @@ namespace GarriTor.Decoder
          StreamType = SpeechStreamType.RAW;
          DelegateInvocation.Invoke();
       }
-      private void IDispose()
+      private void Destroy()
       {
          if (!this.m_isDisposed)
          {
@@ -191,7 +191,7 @@ namespace GarriTor.Decoder
       {
          if (disposing)
          {
-            this.IDispose();
+            this.Destroy();
          }
          else
          {

@@ -98,11 +98,11 @@ namespace GarriTor.Decoder
             return configuration;
         }
 
-        [HandleProcessCorruptedStateExceptions] protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        [HandleProcessCorruptedStateExceptions] protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // The finalizer path releases only the native decoder. On explicit disposal,
             // base.Dispose runs in a finally, even if Cleanup throws.
-            if (!A_0)
+            if (!disposing)
             {
                 this.DestroyDecoder();
             }

@@ -24,7 +24,7 @@ namespace GarriTor.Decoder
             decoder = global::Decoder.VorbisDecoder.New();
             DelegateInvocation.Invoke();
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -141,7 +141,7 @@ namespace GarriTor.Decoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -27,7 +27,7 @@ namespace GarriTor.Decoder
         {
             m_isDisposed = false;
             global::Decoder.WMADecoder* ptr = (global::Decoder.WMADecoder*)Module1.@new(120uL);
-            bool flag = false;
+            bool constructed = false;
             global::Decoder.WMADecoder* value;
             try
             {
@@ -39,11 +39,11 @@ namespace GarriTor.Decoder
                 {
                     value = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.delete(ptr, 120uL);
                 }

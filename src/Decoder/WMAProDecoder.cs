@@ -11,18 +11,18 @@ namespace GarriTor.Decoder
     {
         public WMAProDecoder()
         {
-            bool flag = false;
+            bool constructed = false;
             try
             {
                 SetCodecVersion(9);
                 DelegateInvocation.Invoke();
-                flag = true;
+                constructed = true;
             }
             finally
             {
                 // If SetCodecVersion or Invoke throws, the caller never gets the object. The
                 // native decoder is therefore released here before the exception propagates.
-                if (!flag)
+                if (!constructed)
                 {
                     base.Dispose(true);
                 }

@@ -41,17 +41,17 @@ namespace GarriTor.Devices
         bool m_isDisposed;
 
 
-        void Finalizer()
+        void Cleanup()
         {
             if (!m_isDisposed)
             {
-                Destructor();
+                Deinit();
                 m_isDisposed = true;
             }
         }
 
 
-        unsafe void Destructor()
+        unsafe void Deinit()
         {
             InternalDesktopCapture* pi = this.pimpl;
             if (pi != null)
@@ -80,12 +80,12 @@ namespace GarriTor.Devices
 
 
         [System.Runtime.CompilerServices.SpecialName ]
-        protected void raise_OnAccessLost(object value0)
+        protected void raise_OnAccessLost(object sender)
         {
             // The delegate is copied to a local so a handler removed on another thread cannot make
             // the null check stale.
             DesktopCapture.DesktopCaptureAccessLostDelegate d = OnAccessLost;
-            if (d != null) d(value0);
+            if (d != null) d(sender);
         }
         
         public List<ScreenCaptureDeviceInformation> GetDeviceList()
@@ -154,11 +154,11 @@ namespace GarriTor.Devices
         {
             if (disposing)
             {
-                Finalizer();
+                Cleanup();
             }
             else
             {
-                Destructor();
+                Deinit();
             }
         }
 

@@ -29,25 +29,25 @@ namespace GarriTor.Devices
         {
             add
             {
-                this._e = (EventHandler<VideoCaptureEventArgs>)Delegate.Combine(this._e, value);
+                this.onSampleAvailable = (EventHandler<VideoCaptureEventArgs>)Delegate.Combine(this.onSampleAvailable, value);
 
                 VideoCaptureApi.OnSampleAvailableAdd(pimpl, nativeVideoCaptureCallback);
             }
             remove
             {
-                this._e = (EventHandler<VideoCaptureEventArgs>)Delegate.Remove(this._e, value);
+                this.onSampleAvailable = (EventHandler<VideoCaptureEventArgs>)Delegate.Remove(this.onSampleAvailable, value);
 
-                if (this._e == null)
+                if (this.onSampleAvailable == null)
                     VideoCaptureApi.OnSampleAvailableRemove(pimpl, null);
             }
         }
-        private EventHandler<VideoCaptureEventArgs> _e;
+        private EventHandler<VideoCaptureEventArgs> onSampleAvailable;
         [SpecialName]
         private void raise_OnSampleAvailable(Object sender, VideoCaptureEventArgs e)
         {
             // Copying to a local means the null check and the call use the same delegate, even if
             // a handler is removed in between.
-            EventHandler<VideoCaptureEventArgs> temp = this._e;
+            EventHandler<VideoCaptureEventArgs> temp = this.onSampleAvailable;
             if (temp != null)
             {
                 temp(sender, e);
@@ -262,12 +262,12 @@ namespace GarriTor.Devices
         }
 
         /// <summary>
-        /// With A_0 false (finalizer path), native resources are released directly. With true, the
-        /// release goes through Cleanup and its m_isDisposed guard.
+        /// With disposing false (finalizer path), native resources are released directly. With
+        /// true, the release goes through Cleanup and its m_isDisposed guard.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions] protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        [HandleProcessCorruptedStateExceptions] protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (!A_0)
+            if (!disposing)
             {
                 this.ReleaseNativeResources();
             }

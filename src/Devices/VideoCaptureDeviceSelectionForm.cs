@@ -171,7 +171,7 @@ namespace GarriTor.Devices
             this.basicModeCheckBox.TabIndex = 6;
             this.basicModeCheckBox.Text = "Only show compatible formats";
             this.basicModeCheckBox.UseVisualStyleBackColor = true;
-            this.basicModeCheckBox.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.basicModeCheckBox.CheckedChanged += new System.EventHandler(this.basicModeCheckBox_CheckedChanged);
             // 
             // button2
             // 
@@ -286,7 +286,7 @@ namespace GarriTor.Devices
             this.DialogResult = DialogResult.Cancel;
         }
 
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void basicModeCheckBox_CheckedChanged(object sender, EventArgs e)
         {
             // BasicMode must be set before the list is rebuilt, so that the rebuilt formats
             // reflect the new setting.
@@ -309,9 +309,9 @@ namespace GarriTor.Devices
             this.AdjustWidthComboBox_DropDown(sender, e);
         }
 
-        [HandleProcessCorruptedStateExceptions] protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        [HandleProcessCorruptedStateExceptions] protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {

@@ -23,7 +23,7 @@ namespace GarriTor.Encoder
         {
             m_isDisposed = false;
             global::Encoder.AACEncoder* ptr = (global::Encoder.AACEncoder*)Module1.@new(40uL);
-            bool flag = false;
+            bool constructed = false;
             global::Encoder.AACEncoder* value;
             try
             {
@@ -37,13 +37,13 @@ namespace GarriTor.Encoder
                 {
                     value = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                // flag is still false only if eea threw. In that case the raw block is freed here,
-                // because no object owns it yet.
-                if (!flag)
+                // constructed is still false only if eea threw. In that case the raw block is freed
+                // here, because no object owns it yet.
+                if (!constructed)
                 {
                     Module1.delete(ptr, 40uL);
                 }

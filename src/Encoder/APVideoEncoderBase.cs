@@ -72,7 +72,7 @@ namespace GarriTor.Encoder
             useRGB = false;
             stopWatch = new Stopwatch();
             APVideoEncoderBasePimpl* ptr = (APVideoEncoderBasePimpl*)Module1.@new(8uL);
-            bool flag = false;
+            bool constructed = false;
             APVideoEncoderBasePimpl* value;
             try
             {
@@ -84,11 +84,11 @@ namespace GarriTor.Encoder
                 {
                     value = null;
                 }
-                flag = true;
+                constructed = true;
             }
             finally
             {
-                if (!flag)
+                if (!constructed)
                 {
                     Module1.delete(ptr, 8uL);
                 }

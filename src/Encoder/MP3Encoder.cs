@@ -20,7 +20,7 @@ namespace GarriTor.Encoder
             DelegateInvocation.Invoke();
             base.Codec = Codec.MP3;
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -38,7 +38,7 @@ namespace GarriTor.Encoder
         }
 
         /// <summary>
-        /// Calls through IDispose so repeated managed disposal frees the native MPEG encoder only
+        /// Calls through Destroy so repeated managed disposal frees the native MPEG encoder only
         /// once.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
@@ -46,7 +46,7 @@ namespace GarriTor.Encoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -27,7 +27,7 @@ namespace GarriTor.Encoder
         {
             Dispose(false);
         }
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -66,7 +66,7 @@ namespace GarriTor.Encoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -64,11 +64,11 @@ namespace GarriTor.Encoder
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool m_isDisposed;
 
-        [HandleProcessCorruptedStateExceptions] protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        [HandleProcessCorruptedStateExceptions] protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             // The finalizer path destroys the native encoder without the m_isDisposed check. The
             // explicit path goes through Cleanup. In both cases, base Dispose runs in a finally.
-            if (!A_0)
+            if (!disposing)
             {
                 try
                 {

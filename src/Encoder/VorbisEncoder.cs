@@ -22,7 +22,7 @@ namespace GarriTor.Encoder
             base.Codec = Codec.Vorbis;
         }
 
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -61,7 +61,7 @@ namespace GarriTor.Encoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

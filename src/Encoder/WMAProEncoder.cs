@@ -21,7 +21,7 @@ namespace GarriTor.Encoder
             base.Codec = Codec.WMA_Pro;
         }
 
-        private void IDispose()
+        private void Destroy()
         {
             if (!this.m_isDisposed)
             {
@@ -39,7 +39,7 @@ namespace GarriTor.Encoder
         {
             if (disposing)
             {
-                this.IDispose();
+                this.Destroy();
             }
             else
             {

@@ -31,7 +31,7 @@ namespace GarriTor.Wave
         }
 
 
-        private unsafe void Finalizer()
+        private unsafe void Deinit()
         {
             if (isInitialized)
             {
@@ -144,7 +144,7 @@ namespace GarriTor.Wave
             {
                 // Native memory is released only on explicit disposal; a call with disposing false
                 // does nothing.
-                Finalizer();
+                Deinit();
             }
         }
 

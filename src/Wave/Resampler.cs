@@ -113,17 +113,17 @@ namespace GarriTor.Wave
         unsafe Decoder.BaseResampler* resampler;
 
 
-        void Finalizer()
+        void Cleanup()
         {
             if (!m_isDisposed)
             {
-                Destructor();
+                Deinit();
                 m_isDisposed = true;
             }
         }
 
 
-        unsafe void Destructor()
+        unsafe void Deinit()
         {
             Decoder.BaseResampler* pi = resampler;
             if (pi != null)
@@ -209,11 +209,11 @@ namespace GarriTor.Wave
         {
             if (disposing)
             {
-                Finalizer();
+                Cleanup();
             }
             else
             {
-                Destructor();
+                Deinit();
             }
         }
         public void Dispose()
