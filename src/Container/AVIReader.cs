@@ -129,7 +129,7 @@ namespace GarriTor.Container
             {
                 pi->reader_avi_end();
                 // The size given here must match the 648 bytes allocated in the constructor.
-                global::Module1.delete((void*)pi, 648ul);
+                global::Module1.delete(pi, 648ul);
             }
             this.reader = null;
         }

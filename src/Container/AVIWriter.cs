@@ -57,7 +57,7 @@ namespace GarriTor.Container
                 // finalized first.
                 pi->writer_avi_end();
                 // The size must match the 64 bytes allocated in the constructor.
-                global::Module1.delete((void*)pi, 64ul);
+                global::Module1.delete(pi, 64ul);
             }
             writer = null;
         }

@@ -26,7 +26,7 @@ namespace GarriTor.Decoder
                 // This cleans up when construction fails, so the caller never receives an object
                 // that holds a native decoder it cannot dispose.
                 if (!constructed)
-                    ((System.IDisposable)this).Dispose();
+                    Dispose();
             }
         }
 

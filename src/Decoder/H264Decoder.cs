@@ -87,14 +87,14 @@ namespace GarriTor.Decoder
                 log.Debug("Creating accelerated decoder instance.");
                 H264DecoderAccelerated deci = new H264DecoderAccelerated();
                 decoder = deci;
-                ((IVideoDecoderBase)deci).SetBufferProvider(ringBuffer);
+                deci.SetBufferProvider(ringBuffer);
             }
             else
             {
                 log.Debug("Creating decoder instance.");
                 H264DecoderSoftware dec = new H264DecoderSoftware();
                 decoder = dec;
-                ((IVideoDecoderBase)dec).SetBufferProvider(ringBuffer);
+                dec.SetBufferProvider(ringBuffer);
             }
 
             // This returns whatever the inner decoder reports; its status is logged but not
@@ -108,7 +108,7 @@ namespace GarriTor.Decoder
         public override GarriTor.CodecOperationStatus Transform(MediaBuffer<byte> inputBuffer)
         {
       // Only results other than Ok are logged, so a normal decode stays silent.
-      GarriTor.CodecOperationStatus result = ((ITransform)decoder).Transform(inputBuffer);
+      GarriTor.CodecOperationStatus result = decoder.Transform(inputBuffer);
       if(result != CodecOperationStatus.Ok)
         log.Debug(String.Format("Transform time {0} returned {1}.", inputBuffer.StartTime, result));
 
@@ -129,7 +129,7 @@ namespace GarriTor.Decoder
                 if (this.decoder == null)
                     return new MediaBufferCollection<MediaBuffer<byte>>();
                 else
-        return ((ITransform)this.decoder).OutputQueue;
+        return this.decoder.OutputQueue;
       }
         }
 

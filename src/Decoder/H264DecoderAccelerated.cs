@@ -21,7 +21,7 @@ namespace GarriTor.Decoder
             finally
             {
                 if (!constructed)
-                    ((System.IDisposable)this).Dispose();
+                    Dispose();
             }
         }
 

@@ -92,7 +92,7 @@ namespace GarriTor.Decoder
 				DeleteUnmanaged(timpl);
 			}
 			*(long*)pimpl = 0;
-			H265Decoder.DeleteUnmanaged((void*)pimpl);
+			H265Decoder.DeleteUnmanaged(pimpl);
 		}
 
 		public override unsafe VideoDecoderConfiguration Init(VideoDecoderConfiguration configuration)

@@ -50,7 +50,7 @@ namespace GarriTor.Decoder
         /// </summary>
         internal unsafe int GetPitch()
         {
-            return (int)decoder->GetPitch();
+            return decoder->GetPitch();
         }
 
         [HandleProcessCorruptedStateExceptions]

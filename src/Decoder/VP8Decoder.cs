@@ -31,7 +31,7 @@ namespace GarriTor.Decoder
             {
                 if (!constructed)
                 {
-                    ((IDisposable)this).Dispose();
+                    Dispose();
                 }
             }
         }

@@ -129,7 +129,7 @@ namespace GarriTor.Decoder
         private MediaBuffer<byte> ReadXiphBuffer(MemoryStream stream, int length)
         {
             byte[] buffer = new byte[length];
-            bool readStatus = (int)length == stream.Read(buffer, 0, (int)length);
+            bool readStatus = length == stream.Read(buffer, 0, length);
 
             Debug.Assert(readStatus);  //read should go fine              
             return new MediaBuffer<byte>(buffer);

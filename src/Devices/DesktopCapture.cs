@@ -20,7 +20,7 @@ namespace GarriTor.Devices
             {
                 // Allocates a 16-byte native capture object; pimpl stays null if the allocation
                 // fails.
-                InternalDesktopCapture* pImpl = (InternalDesktopCapture*)global::Module1.@new(16ul);
+                InternalDesktopCapture* pImpl = global::Module1.@new<InternalDesktopCapture>();
 
                 pimpl = pImpl != null ? pImpl->CDesktopCapture_init() : null;
                 // Capture is not yet initialized at construction.
@@ -59,7 +59,7 @@ namespace GarriTor.Devices
                 // The native capture is ended before its memory is freed.
                 pi->CDesktopCapture_end();
                 // The size must match the 16 bytes allocated in the constructor.
-                global::Module1.delete((void*)pi, 16ul);
+                global::Module1.delete(pi, (ulong)sizeof(InternalDesktopCapture));
             }
         }
 

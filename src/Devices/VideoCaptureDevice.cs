@@ -145,7 +145,7 @@ namespace GarriTor.Devices
 
             // Converts frames per second into a frame interval in 100-nanosecond units. For
             // example, 30 fps gives 10,000,000 / 30 = 333,333. The cast truncates the fraction.
-            var frameInterval = (int)(10000000.0 / (double)metrics.Framerate);
+            var frameInterval = (int)(TimeSpan.TicksPerSecond / (double)metrics.Framerate);
 
             return VideoCaptureApi.SelectDeviceFormat(selectedFormat.ID, frameInterval, pimpl);
         }

@@ -28,7 +28,7 @@ namespace GarriTor.Encoder
                 // The inner encoder exists only after Init, so Dispose before Init has nothing to
                 // release.
                 if (this.encoder != null)
-                    ((System.IDisposable)this.encoder).Dispose();
+                    this.encoder.Dispose();
 
                 DestructorImpl();
                 m_isDisposed = true;

@@ -45,12 +45,12 @@ namespace GarriTor.Imaging
             m_isDisposed = false;
 
             // Initialize the member variables.
-            this.impl = (InternalObjectTracker*)Module1.@new(1 * 8);            
+            this.impl = Module1.@new<InternalObjectTracker>();            
             // If @new returns null, no native tracker is created, and Init would then dereference
             // null.
             if (this.impl != null)
             {
-                *(ImageProcessing.ObjectTrackingNative**)this.impl = ImageProcessing.ObjectTrackingNative.New();
+                this.impl->Tracker = ImageProcessing.ObjectTrackingNative.New();
             }
         }
 
@@ -99,7 +99,7 @@ namespace GarriTor.Imaging
             // The native Init result is ignored, and counts are cast to UInt32, so a negative
             // value wraps; the method always returns true.
             this.configuration = configuration;
-            (*(ImageProcessing.ObjectTrackingNative**)this.impl)->Init((UInt32)configuration.FilterSize, (UInt32)configuration.NumScaleLevels, (UInt32)configuration.ScaleWindowSize, configuration.RegularizerSpace, configuration.NuSpace, configuration.RegularizerScale, configuration.NuScale, configuration.ScalePyramidAlpha);
+            this.impl->Tracker->Init((UInt32)configuration.FilterSize, (UInt32)configuration.NumScaleLevels, (UInt32)configuration.ScaleWindowSize, configuration.RegularizerSpace, configuration.NuSpace, configuration.RegularizerScale, configuration.NuScale, configuration.ScalePyramidAlpha);
             return true;
         }
 

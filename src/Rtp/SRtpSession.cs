@@ -70,7 +70,7 @@ namespace GarriTor.Rtp
                 isInitialized = false;
 
                 // Make sure we can hook our interface to our implementation instance.
-                pimpl = (InternalSRTPSession*)Module1.@new(1 * 8);
+                pimpl = Module1.@new<InternalSRTPSession>();
 
                 // Init the SRTP lib kernel here.
                 if (!isKernelInitialized)
@@ -128,9 +128,7 @@ namespace GarriTor.Rtp
         /// <returns>The code indicating the result of this operation.</returns>
         public virtual SRtpStatusCode RemoveStream(SRtpStreamConfiguration streamConfiguration)
         {
-            // The SSRC is cast to UInt32 because libsrtp identifies each stream by its 32-bit
-            // SSRC.
-            return (SRtpStatusCode)Module1.srtp_remove_stream(pimpl->context, (UInt32)streamConfiguration.Ssrc);
+            return (SRtpStatusCode)Module1.srtp_remove_stream(pimpl->context, streamConfiguration.Ssrc);
         }
         
         /// <summary>
@@ -151,7 +149,7 @@ namespace GarriTor.Rtp
             
             // The caller's packet is replaced only on success, so on failure inputRaw keeps its
             // original contents.
-            if (retVal == 0)
+            if (retVal == SRtpStatusCode.Ok)
             {
                 // If we are successful, convert the buffer back into the rtcp packet.
                 inputRaw = new RtcpCompoundPacket();
@@ -181,7 +179,7 @@ namespace GarriTor.Rtp
             retVal = Protect(ref buffer, false);
             
             // If we are successful, convert the buffer back into the rtp packet.
-            if (retVal == 0)
+            if (retVal == SRtpStatusCode.Ok)
             {
                 inputRaw = new RtpPacket(buffer);                
             }
@@ -205,7 +203,7 @@ namespace GarriTor.Rtp
             // status is 0.
             retVal = UnProtect(ref buffer, true);
             
-            if (retVal == 0)
+            if (retVal == SRtpStatusCode.Ok)
             {
                 // If we are successful, convert the buffer back into the rtcp packet.
                 inputRaw = new RtcpCompoundPacket();
@@ -232,7 +230,7 @@ namespace GarriTor.Rtp
             retVal = UnProtect(ref buffer, false);
             
             // If we are successful, convert the buffer back into the rtp packet.
-            if (retVal == 0)
+            if (retVal == SRtpStatusCode.Ok)
             {
                 inputRaw = new RtpPacket(buffer);                
             }

@@ -125,7 +125,7 @@ namespace GarriTor.Signals
             if (pi != null)
             {
                 pi->Destructor();
-                global::Module1.delete((void*)pi, 64ul);
+                global::Module1.delete(pi, 64ul);
             }
             // Clearing the pointer makes repeated destruction skip the native delete.
             this.det = null;
@@ -245,7 +245,7 @@ namespace GarriTor.Signals
             {
                 pi->Destructor();
                 // The size must match the 64 bytes allocated in the constructor.
-                global::Module1.delete((void*)pi, 64ul);
+                global::Module1.delete(pi, 64ul);
             }
             // Clearing the pointer makes repeated destruction skip the native delete.
             this.gen = null;

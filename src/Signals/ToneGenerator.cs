@@ -39,7 +39,7 @@ namespace GarriTor.Signals
             m_isDisposed = false;
             
             // Initialize the member variables.
-            this.pimpl = (InternalToneGenerator*)Module1.@new(1 * 8);
+            this.pimpl = Module1.@new<InternalToneGenerator>();
             // The outer block from @new holds only this native pointer, and Deinit frees both.
             this.pimpl->pimpl = global::Signals.ToneGenerator.New();
             

@@ -86,7 +86,7 @@ namespace GarriTor.Wave
             output_ = audioConfig_1;
             this.isInitialized = false;
             // Allocates a 24-byte native resampler; resampler stays null if the allocation fails.
-            Decoder.BaseResampler* pImpl = (Decoder.BaseResampler*)global::Module1.@new(24ul);
+            Decoder.BaseResampler* pImpl = global::Module1.@new<Decoder.BaseResampler>();
 
             resampler = (pImpl != null ? pImpl->Construct() : null);
             DelegateInvocation.Invoke();
@@ -131,7 +131,7 @@ namespace GarriTor.Wave
                 pi->Destructor();
                 // This delete is called without a size, unlike the sized deletes used by the other
                 // wrappers.
-                global::Module1.delete((void*)pi);
+                global::Module1.delete(pi);
             }
         }
 

@@ -16,13 +16,13 @@ namespace std
         [SpecialName]
         public static unsafe void Copy(exception_ptr* destination, exception_ptr* source)
         {
-            Module1.__ExceptionPtrCopy((void*)destination, (void*)source);
+            Module1.__ExceptionPtrCopy(destination, source);
         }
 
         [SpecialName]
         public static unsafe void Destroy(exception_ptr* target)
         {
-            Module1.__ExceptionPtrDestroy((void*)target);
+            Module1.__ExceptionPtrDestroy(target);
         }
     }
 }
