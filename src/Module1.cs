@@ -16,7 +16,6 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe void InitializeDefaultAppDomain(b.LanguageSupport* d)
     {
-        // Same pattern as above: the handle in d is relabelled before ebv registers DomainUnload.
         SetErrorMessage((ajj*)d, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         ece();
         return;
@@ -26,6 +25,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe void InitializeUninitializer(b.LanguageSupport* d)
     {
+        // Same pattern as above: the handle in d is relabelled before ebv registers DomainUnload.
         SetErrorMessage((ajj*)d, "The C++ module failed to load during registration for the unload events.\n");
         ebv(DomainUnload);
     }
@@ -172,18 +172,16 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe string GetErrorMessage(ajj* d)
     {
-        IntPtr intPtr = (nint)(*(long*)d);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        GCHandle handle = (GCHandle)(nint)(*(long*)d);
+        return (string)handle.Target;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static unsafe ajj* SetErrorMessage(ajj* d, string t)
     {
-        IntPtr intPtr = (nint)(*(long*)d);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = t;
+        GCHandle handle = (GCHandle)(nint)(*(long*)d);
+        handle.Target = t;
         return d;
     }
 
@@ -192,9 +190,8 @@ internal partial class Module1
     internal static unsafe void FreeHandleRoot(ajj* d)
     {
         // The slot is zeroed after Free so that it no longer holds the freed handle.
-        IntPtr intPtr = (nint)(*(long*)d);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Free();
+        GCHandle handle = (GCHandle)(nint)(*(long*)d);
+        handle.Free();
         *(long*)d = 0L;
     }
 
@@ -202,10 +199,8 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static unsafe ajj* AllocHandleRoot(ajj* d)
     {
-        // The handle starts with a null target; SetErrorMessage fills it later. checked turns a
-        // value that cannot fit in a long into an exception instead of a truncated one.
-        IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
-        *(long*)d = checked((long)intPtr);
+        // The handle starts with a null target; SetErrorMessage fills it later.
+        *(long*)d = (long)(IntPtr)GCHandle.Alloc(null);
         return d;
     }
 
@@ -225,8 +220,7 @@ internal partial class Module1
         ValueType result;
         if (cmv != null)
         {
-            IntPtr intPtr = (nint)cmv;
-            result = (ValueType)GCHandle.FromIntPtr(intPtr);
+            result = GCHandle.FromIntPtr((nint)cmv);
         }
         else
         {
@@ -384,8 +378,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static ModuleHandle GetModuleHandle()
     {
-        Module obj = typeof(b.ThisModule).Module;
-        return obj.ModuleHandle;
+        return typeof(b.ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>

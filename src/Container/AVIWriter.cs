@@ -77,9 +77,7 @@ namespace GarriTor.Container
 
             bool r;
             byte* pin;
-            System.IntPtr p;
-            p = inputBuffer.Buffer.Pin();
-            pin = (byte*)p.ToPointer();
+            pin = (byte*)inputBuffer.Buffer.Pin().ToPointer();
 
 
             // The key-frame flag of the buffer travels with the data so the native writer can mark

@@ -114,10 +114,10 @@ namespace GarriTor.Encoder
             APVideoEncoderBasePimpl* ptr = apVideoPimpl;
             if (ptr != null)
             {
-                long num = *(long*)ptr;
-                if (num != 0L)
+                long block = *(long*)ptr;
+                if (block != 0L)
                 {
-                    Module1.delete((void*)num, 8uL);
+                    Module1.delete((void*)block, 8uL);
                 }
                 Module1.delete(ptr, 8uL);
             }

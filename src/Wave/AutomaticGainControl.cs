@@ -101,18 +101,14 @@ namespace GarriTor.Wave
             // adds nor removes samples.
             MediaBuffer<byte> mb = new MediaBuffer<byte>(new byte[inputBuffer.Buffer.Count]);
             int words;
-            System.IntPtr p;
-            System.IntPtr p2;
-            p = inputBuffer.Buffer.Pin();
-            void* pu = p.ToPointer();
-            p2 = mb.Buffer.Pin();
-            short* pd = (short*)p2.ToPointer();
+            short* pu = (short*)inputBuffer.Buffer.Pin().ToPointer();
+            short* pd = (short*)mb.Buffer.Pin().ToPointer();
             // The byte count is halved to get 16-bit samples, e.g. 320 bytes give 160 samples; a
             // trailing odd byte is never processed.
             words = inputBuffer.Buffer.Count / 2;
             // Both buffers stay pinned until this returns, so the native code never sees memory
             // the GC has moved.
-            Module1.ippsALC_G169_16s((short*)pu, pd, words, pALCMem);
+            Module1.ippsALC_G169_16s(pu, pd, words, pALCMem);
             inputBuffer.Buffer.Unpin();
             mb.Buffer.Unpin();
             return mb;

@@ -49,12 +49,9 @@ namespace GarriTor.Wave
             InternalEC* ex = (InternalEC*)global::Module1.@new(16ul);
             if (ex != null)
             {
-                global::Signals.EchoCanceller* gen = null;
+                global::Signals.EchoCanceller* canceller = (global::Signals.EchoCanceller*)global::Module1.@new(16ul);
 
-                global::Signals.EchoCanceller* db = (global::Signals.EchoCanceller*)global::Module1.@new(16ul);
-
-                gen = db != null ? db->Init() : null;
-                ex->EchoCanceller = gen;
+                ex->EchoCanceller = canceller != null ? canceller->Init() : null;
             }
 
             this.internalEC = ex;
@@ -72,10 +69,9 @@ namespace GarriTor.Wave
 
         public unsafe void Reset()
         {
-            InternalEC* pInt = this.internalEC;
             // This dereferences the holder and the canceller without null checks, so both
             // allocations must have succeeded.
-            pInt->EchoCanceller->Reset();
+            this.internalEC->EchoCanceller->Reset();
         }
 
     }

@@ -22,8 +22,7 @@ namespace GarriTor.Wave
 
 		public override string ToString()
 		{
-			string retval = string.Format("Noise present: {0}, Mean {1}, Power {2}", NoiseDetected, MeanOffset, AveragePower);
-			return retval;
+			return string.Format("Noise present: {0}, Mean {1}, Power {2}", NoiseDetected, MeanOffset, AveragePower);
 		}
 	}
 

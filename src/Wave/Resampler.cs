@@ -76,14 +76,10 @@ namespace GarriTor.Wave
             : base()
         {
             this.m_isDisposed = false;
-            AudioConfig audioConfig_;
-            audioConfig_ = new AudioConfig();
             // Input and output start as separate config objects, so editing one does not change
             // the other.
-            input_ = audioConfig_;
-            AudioConfig audioConfig_1;
-            audioConfig_1 = new AudioConfig();
-            output_ = audioConfig_1;
+            input_ = new AudioConfig();
+            output_ = new AudioConfig();
             this.isInitialized = false;
             // Allocates a 24-byte native resampler; resampler stays null if the allocation fails.
             Decoder.BaseResampler* pImpl = global::Module1.@new<Decoder.BaseResampler>();
@@ -155,10 +151,9 @@ namespace GarriTor.Wave
                     this.resampler->SetOutputInformation(16, 1, output_.SampleRate);
 
                     // The native result decides both the initialized flag and the return value.
-                    byte tmp = (byte)(this.resampler->Init() ? 1 : 0);
-                    this.isInitialized = tmp != 0 ? true : false;
+                    this.isInitialized = this.resampler->Init();
 
-                    return tmp != 0 ? true : false;
+                    return this.isInitialized;
                 }
                 throw new NotSupportedException("Resampler only supports 16-bit sample size.");
             }
@@ -168,12 +163,12 @@ namespace GarriTor.Wave
 
         public MediaBuffer<byte> Resample(MediaBuffer<byte> buffer)
         {
-            OffsetBuffer<byte> d = Resample(buffer.Buffer);
+            OffsetBuffer<byte> resampled = Resample(buffer.Buffer);
             // A null result from the inner Resample is passed on as null instead of an empty
             // buffer.
-            if (d == null) return null;
+            if (resampled == null) return null;
             // The new buffer carries over the metadata of the source buffer.
-            return (new MediaBuffer<byte>(d)).CopyMetaDataFrom(buffer);
+            return (new MediaBuffer<byte>(resampled)).CopyMetaDataFrom(buffer);
         }
 
         AudioConfig input_;
