@@ -1,7 +1,7 @@
 namespace GarriTor
 {
     /// <summary>
-    /// Creates the native codec objects that the wrappers hold.
+    /// Creates the native objects that the wrappers hold.
     /// </summary>
     internal static unsafe class NativeModule
     {

@@ -104,8 +104,8 @@ namespace GarriTor.Container
         [return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         public virtual bool Init(System.IO.Stream inputStream)
         {
-            // Stream output is rejected and false is returned; only file-based writing is meant to
-            // be used.
+            // Stream output is rejected with an exception; only file-based writing is meant to be
+            // used.
             Precondition.Evaluate(false, "Writing to Stream object is not supported. Please use Init(string).");
             return false;
         }

@@ -117,7 +117,7 @@ namespace GarriTor.Decoder
                //Codec Set is not supported!
                break;
          }
-         // Marked set even for an unsupported codec, so Init will not reject it.
+         // Marked set even for an unsupported codec, so Init does not throw but returns false.
          isCodecSet = true;
       }
       public virtual Codec GetCodec()

@@ -3,7 +3,7 @@ namespace GarriTor.Devices
     using System;
     
     /// <summary>
-    /// Class defined in GarriTor.
+    /// The sample that VideoCaptureDevice.OnSampleAvailable hands to its handlers.
     /// </summary>
     public class VideoCaptureEventArgs : EventArgs
     {

@@ -12,7 +12,7 @@ namespace GarriTor.Signals
     using System.Runtime.InteropServices;
 
     /// <summary>
-    /// Class defined in GarriTor.
+    /// Wraps the native tone generator: its sample frequency, bits per sample and Init.
     /// </summary>
     public unsafe class ToneGenerator : IDisposable
     {
