@@ -51,7 +51,7 @@ namespace Decoder
             if ((code & 2) != 0) diff += step >> 1;
             if ((code & 1) != 0) diff += step >> 2;
             predictor += (code & 8) != 0 ? -diff : diff;
-            predictor = predictor < -32768 ? -32768 : (predictor > 32767 ? 32767 : predictor);
+            predictor = predictor < short.MinValue ? short.MinValue : (predictor > short.MaxValue ? short.MaxValue : predictor);
             index += IndexTable[code & 7];
             index = index < 0 ? 0 : (index > 88 ? 88 : index);
             return (short)predictor;

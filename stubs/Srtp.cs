@@ -129,9 +129,9 @@ internal sealed class SrtpKeys
     /// </summary>
     public byte[] Tag(byte[] data, int count)
     {
-        byte[] tag = new byte[10];
+        byte[] tag = new byte[Module1.SrtpTagLength];
         using (HMACSHA1 hmac = new HMACSHA1(authKey))
-            Buffer.BlockCopy(hmac.ComputeHash(data, 0, count), 0, tag, 0, 10);
+            Buffer.BlockCopy(hmac.ComputeHash(data, 0, count), 0, tag, 0, Module1.SrtpTagLength);
         return tag;
     }
 }
@@ -221,7 +221,7 @@ internal sealed class SrtpStream
 
 internal partial class Module1
 {
-    private const int SrtpTagLength = 10;
+    internal const int SrtpTagLength = 10;
 
     internal static srtp_err_status_t srtp_init()
     {

@@ -20,7 +20,7 @@ namespace GarriTor.Devices
             {
                 Width = width;
                 Height = height;
-                FrameInterval = 10000000 / framesPerSecond;
+                FrameInterval = (int)(TimeSpan.TicksPerSecond / framesPerSecond);
                 SubType = subType;
             }
         }
@@ -253,7 +253,7 @@ namespace GarriTor.Devices
                         sink((IntPtr)data, frame.Length);
                     }
                 }
-                long next = (n + 1) * frameInterval / 10000;
+                long next = (n + 1) * frameInterval / TimeSpan.TicksPerMillisecond;
                 lock (d.Lock)
                 {
                     while (d.Running && clock.ElapsedMilliseconds < next)

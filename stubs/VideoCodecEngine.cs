@@ -234,17 +234,17 @@ namespace Decoder
         public byte[] Decode(Codec codec, OffsetBuffer<byte> frame, int width, int height, out PictureFormat format)
         {
             format = PictureFormat.Unknown;
-            byte[] key = StandInVideoEngine.FrameHeader(codec, true);
-            if (key == null || (codec == Codec.H265 && !HasSequenceParameters))
+            byte[] keyHeader = StandInVideoEngine.FrameHeader(codec, true);
+            if (keyHeader == null || (codec == Codec.H265 && !HasSequenceParameters))
                 return null;
-            if (!StandInVideoEngine.StartsWith(frame, key) && !StandInVideoEngine.StartsWith(frame, StandInVideoEngine.FrameHeader(codec, false)))
+            if (!StandInVideoEngine.StartsWith(frame, keyHeader) && !StandInVideoEngine.StartsWith(frame, StandInVideoEngine.FrameHeader(codec, false)))
                 return null;
-            int count = frame.Count - key.Length;
+            int count = frame.Count - keyHeader.Length;
             format = StandInVideoEngine.FormatOf(count, width, height);
             if (format == PictureFormat.Unknown)
                 return null;
             byte[] picture = new byte[count];
-            Buffer.BlockCopy(frame.Array, frame.Offset + key.Length, picture, 0, count);
+            Buffer.BlockCopy(frame.Array, frame.Offset + keyHeader.Length, picture, 0, count);
             return picture;
         }
     }

@@ -275,7 +275,7 @@ namespace Writer
                 }
                 else
                 {
-                    w.Write(40u);
+                    w.Write(t->FormatSize);
                     w.Write(t->Width);
                     w.Write(t->Height);
                     w.Write((ushort)1);

@@ -99,7 +99,7 @@ namespace Decoder
             {
                 case CodecTypes.IMTV:
                 case CodecTypes.YAMAHA: return (int)length;
-                case CodecTypes.PCM_Float: return (int)(length / 4);
+                case CodecTypes.PCM_Float: return (int)(length / sizeof(float));
                 default: return (int)length * 2;
             }
         }
@@ -138,12 +138,12 @@ namespace Decoder
                         output[i] = MuLawDecoder.MuLawToLinearSample(input[i]);
                     return (int)length;
                 case CodecTypes.PCM_Float:
-                    for (uint i = 0; i < length / 4; i++)
+                    for (uint i = 0; i < length / sizeof(float); i++)
                     {
-                        float value = *(float*)(input + 4 * i);
-                        output[i] = (short)(Math.Max(-1f, Math.Min(1f, value)) * 32767);
+                        float value = *(float*)(input + sizeof(float) * i);
+                        output[i] = (short)(Math.Max(-1f, Math.Min(1f, value)) * short.MaxValue);
                     }
-                    return (int)(length / 4);
+                    return (int)(length / sizeof(float));
                 case CodecTypes.G722:
                     byte[] data = new byte[length];
                     short[] samples = new short[length * 2];

@@ -46,9 +46,9 @@ namespace GarriTor.Devices
             for (int i = 0; i < screens.Length; i++)
             {
                 Rectangle b = screens[i].Bounds;
-                string text = string.Format("Screen {0} ({1} x {2} at {3}, {4}{5})", i + 1, b.Width, b.Height, b.X, b.Y,
+                string displayName = string.Format("Screen {0} ({1} x {2} at {3}, {4}{5})", i + 1, b.Width, b.Height, b.X, b.Y,
                     screens[i].Primary ? ", primary" : "");
-                devices.Add(new ScreenCaptureDeviceInformation(screens[i].DeviceName, text, b));
+                devices.Add(new ScreenCaptureDeviceInformation(screens[i].DeviceName, displayName, b));
             }
             return devices;
         }

@@ -90,7 +90,7 @@ namespace GarriTor.Devices
                 {
                     continue;
                 }
-                formats.Add(new VideoCaptureDeviceFormat(id, width, height, (float)(10000000.0 / frameInterval), subType));
+                formats.Add(new VideoCaptureDeviceFormat(id, width, height, (float)((double)TimeSpan.TicksPerSecond / frameInterval), subType));
             }
             return formats;
         }

@@ -180,16 +180,17 @@ public unsafe struct RtmpPublisher
         private const int HandshakeSize = 1536, DefaultPort = 1935, Timeout = 10000;
 
         /// <summary>
-        /// The client keeps the protocol's default chunk size for what it sends.
+        /// The protocol's default chunk size: the client keeps it for what it sends, and the
+        /// server's chunks start at it.
         /// </summary>
-        private const int OutChunkSize = 128;
+        private const int DefaultChunkSize = 128;
 
         public string Url;
         private TcpClient client;
         private NetworkStream stream;
         private uint streamId;
         private double transaction;
-        private int inChunkSize = 128;
+        private int inChunkSize = DefaultChunkSize;
         private readonly Dictionary<int, ChunkStream> inbound = new Dictionary<int, ChunkStream>();
 
         /// <summary>
@@ -281,7 +282,7 @@ public unsafe struct RtmpPublisher
             client = null;
             stream = null;
             inbound.Clear();
-            inChunkSize = 128;
+            inChunkSize = DefaultChunkSize;
         }
 
         /// <summary>
@@ -359,12 +360,12 @@ public unsafe struct RtmpPublisher
             chunks.WriteByte((byte)chunkStream);
             chunks.Write(new byte[] { (byte)(time >> 16), (byte)(time >> 8), (byte)time, (byte)(payload.Length >> 16), (byte)(payload.Length >> 8), (byte)payload.Length, type }, 0, 7);
             chunks.Write(BitConverter.GetBytes(messageStream), 0, 4);
-            for (int offset = 0; offset < payload.Length; offset += OutChunkSize)
+            for (int offset = 0; offset < payload.Length; offset += DefaultChunkSize)
             {
                 if (offset > 0)
                     chunks.WriteByte((byte)(0xC0 | chunkStream));
                 chunks.Write(extended, 0, extended.Length);
-                chunks.Write(payload, offset, Math.Min(OutChunkSize, payload.Length - offset));
+                chunks.Write(payload, offset, Math.Min(DefaultChunkSize, payload.Length - offset));
             }
 
             stream.Write(chunks.ToArray(), 0, (int)chunks.Length);
