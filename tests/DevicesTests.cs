@@ -63,7 +63,7 @@ namespace GarriTor.Tests
         /// </summary>
         private static VideoCaptureDevice RunDialog(Action<Form> drive)
         {
-            bool done = false, timedOut = false;
+            bool driven = false, timedOut = false;
             Exception error = null;
             var clock = Stopwatch.StartNew();
             using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
@@ -73,9 +73,9 @@ namespace GarriTor.Tests
                     var form = Application.OpenForms.OfType<VideoCaptureDeviceSelectionForm>().FirstOrDefault();
                     if (form == null)
                         return;
-                    if (!done && form.Visible)
+                    if (!driven && form.Visible)
                     {
-                        done = true;
+                        driven = true;
                         try
                         {
                             drive(form);
@@ -96,7 +96,7 @@ namespace GarriTor.Tests
                 VideoCaptureDevice device = VideoCaptureDevice.ShowSelectionDialog();
                 if (error != null)
                     throw new Exception("Driving the dialog failed", error);
-                Assert.True(done && !timedOut, "The dialog did not show, or stayed open after its button was clicked");
+                Assert.True(driven && !timedOut, "The dialog did not show, or stayed open after its button was clicked");
                 return device;
             }
         }

@@ -202,7 +202,7 @@ namespace GarriTor.Tests
         [InlineData(Codec.H263, new byte[] { 0, 0, 0x80, 2 })]
         [InlineData(Codec.MPEG4Video, new byte[] { 0, 0, 1, 0xB6 })]
         [InlineData(Codec.VC1, new byte[] { 0, 0, 1, 0x0D, 0 })]
-        public void PredictGivesUnknownForShortOrStartCodeLessBuffers(Codec codec, byte[] data)
+        public void PredictGivesUnknownWhereItFindsNoFrameType(Codec codec, byte[] data)
         {
             Assert.Equal(VideoFrameType.Unknown, VideoDecoderFactory.CreateDecoder(Track(codec)).Predict(new MediaBuffer<byte>(data)));
         }
@@ -218,14 +218,13 @@ namespace GarriTor.Tests
         [Fact]
         public void AudioCodecsAreMadeWithTheirCodecAndReleasedOnce()
         {
-            var expected = new Dictionary<Codec, Codec> { { Codec.WMA_Pro, Codec.WMA_Pro }, { Codec.WMA_V9, Codec.WMA_V9 },
-                { Codec.AAC, Codec.AAC }, { Codec.MP3, Codec.MP3 }, { Codec.Vorbis, Codec.Vorbis }, { Codec.Opus, Codec.Opus } };
+            Codec[] listed = { Codec.WMA_Pro, Codec.WMA_V9, Codec.AAC, Codec.MP3, Codec.Vorbis, Codec.Opus };
             Assert.Null(AudioEncoderFactory.CreateEncoder(Codec.PCMA));
             var codecs = new List<IDisposable>();
-            foreach (var pair in expected)
+            foreach (Codec listedCodec in listed)
             {
-                IAudioEncoderBase encoder = AudioEncoderFactory.CreateEncoder(pair.Key);
-                Assert.Equal(pair.Value, encoder.Codec);
+                IAudioEncoderBase encoder = AudioEncoderFactory.CreateEncoder(listedCodec);
+                Assert.Equal(listedCodec, encoder.Codec);
                 codecs.Add(encoder);
             }
             codecs.AddRange(new IDisposable[] { new MP3Decoder(), new DTSDecoder(), new OpusDecoder(), new VorbisDecoder(),
