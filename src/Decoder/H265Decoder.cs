@@ -70,7 +70,7 @@ namespace GarriTor.Decoder
 		{
 			if (!m_isDisposed)
 			{
-				WrapDisposingCode_firstPrivatePass();
+				Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -79,7 +79,7 @@ namespace GarriTor.Decoder
 		/// Order matters: delete the inner decoder, zero its slot, then free the wrapper. Reversing
 		/// this would read freed memory.
 		/// </summary>
-		unsafe void WrapDisposingCode_firstPrivatePass()
+		unsafe void Deinit()
 		{
 			if (pimpl == null)
 				return;
@@ -157,7 +157,7 @@ namespace GarriTor.Decoder
 			else
 			{
 				// The finalizer path frees native memory without touching managed members.
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 			}
 		}
 

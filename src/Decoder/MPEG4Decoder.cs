@@ -57,7 +57,7 @@ namespace GarriTor.Decoder
 		{
 			if (!m_isDisposed)
 			{
-				WrapDisposingCode_firstPrivatePass();
+				Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -112,7 +112,7 @@ namespace GarriTor.Decoder
 			else
 			{
 				// Finalizer path: no flag update and no base dispose.
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 			}
 		}
 

@@ -130,7 +130,7 @@ namespace GarriTor.Decoder
             return Transform((global::Decoder.IBaseVideoDecoder*)decoder, Codec.MPEG4Video, inputBuffer);
         }
 
-        private unsafe void WrapDisposingCode_firstPrivatePass()
+        private unsafe void Deinit()
         {
             DeleteUnmanaged(decoder);
             decoder = null;

@@ -67,7 +67,7 @@ namespace GarriTor.Encoder
 		{
 			if (!m_isDisposed)
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -98,7 +98,7 @@ namespace GarriTor.Encoder
 				try
 				{
 					// The finalizer path skips the flag and calls the release pass directly.
-					this.WrapDisposingCode_firstPrivatePass();
+					this.Deinit();
 				}
 				finally 
 				{

@@ -60,7 +60,7 @@ namespace GarriTor.Encoder
 		{
 			if (!disposed)
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 				disposed = true;
 			}
 		}
@@ -91,7 +91,7 @@ namespace GarriTor.Encoder
 				{
 					// Finalizer path: releases the native side without checking or setting the
 					// flag.
-					this.WrapDisposingCode_firstPrivatePass();
+					this.Deinit();
 				}
 				finally 
 				{

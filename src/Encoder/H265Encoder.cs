@@ -57,7 +57,7 @@ namespace GarriTor.Encoder
 		{
 			if (!m_isDisposed)
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -87,7 +87,7 @@ namespace GarriTor.Encoder
 				try
 				{
 					// Finalizer path: releases without the guard flag.
-					this.WrapDisposingCode_firstPrivatePass();
+					this.Deinit();
 				}
 				finally 
 				{

@@ -54,7 +54,7 @@ namespace GarriTor.Encoder
 		{
 			if (!m_isDisposed)
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -84,7 +84,7 @@ namespace GarriTor.Encoder
 				try
 				{
 					// Finalizer path: releases the native side and then the base state.
-					this.WrapDisposingCode_firstPrivatePass();
+					this.Deinit();
 				}
 				finally 
 				{

@@ -64,7 +64,7 @@ namespace GarriTor.Encoder
             return GetDecoderConfigurationInfo((global::Encoder.IBaseVideoEncoder*)encoder);
         }
 
-        private unsafe void WrapDisposingCode_firstPrivatePass()
+        private unsafe void Deinit()
         {
             DeleteUnmanaged(encoder);
             encoder = null;
@@ -88,7 +88,7 @@ namespace GarriTor.Encoder
             return GetDecoderConfigurationInfo((global::Encoder.IBaseVideoEncoder*)encoder);
         }
 
-        private unsafe void WrapDisposingCode_firstPrivatePass()
+        private unsafe void Deinit()
         {
             DeleteUnmanaged(encoder);
             encoder = null;
@@ -125,7 +125,7 @@ namespace GarriTor.Encoder
         /// <summary>
         /// Frees the native encoder, then the block that held its address.
         /// </summary>
-        private unsafe void WrapDisposingCode_firstPrivatePass()
+        private unsafe void Deinit()
         {
             if (impl != null)
             {
@@ -153,7 +153,7 @@ namespace GarriTor.Encoder
             return GetDecoderConfigurationInfo((global::Encoder.IBaseVideoEncoder*)encoder);
         }
 
-        private unsafe void WrapDisposingCode_firstPrivatePass()
+        private unsafe void Deinit()
         {
             DeleteUnmanaged(encoder);
             encoder = null;

@@ -141,7 +141,7 @@ namespace GarriTor.Wave
 		{
 			if (!m_isDisposed)
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 				m_isDisposed = true;
 			}
 		}
@@ -150,7 +150,7 @@ namespace GarriTor.Wave
 		/// Both IPP states are freed together and only once initialised; nulling them stops a
 		/// second pass from freeing them again.
 		/// </summary>
-		unsafe void WrapDisposingCode_firstPrivatePass()
+		unsafe void Deinit()
 		{
 			if (isInitialized)
 			{
@@ -215,7 +215,7 @@ namespace GarriTor.Wave
 			}
 			else
 			{
-				this.WrapDisposingCode_firstPrivatePass();
+				this.Deinit();
 			}
 		}
 
