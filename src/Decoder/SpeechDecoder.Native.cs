@@ -53,7 +53,8 @@ namespace Decoder
 
         /// <summary>
         /// Starts the chosen codec: G.711 and 32-bit float at once, G.722 at 64, 56 or 48 kbit/s
-        /// (the bitrate), IMA/DVI ADPCM from a zero state; AMR, AMR-WB, G.729, G.726, G.711.1 and None fail.
+        /// (the bitrate), IMA/DVI ADPCM from a zero state; AMR, AMR-WB, G.729, G.726, G.711.1
+        /// and None fail.
         /// </summary>
         public bool Init()
         {
